@@ -14,6 +14,12 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Media;
 using System.Windows.Threading;
 
 namespace Evtevik {
@@ -169,6 +175,214 @@ public static class LibraryScan {
       } catch(Exception caught) { result.Notes.Add(folder.Path+": "+caught.Message); }
     }
     return result;
+  }
+}
+/// <summary>
+/// The shared pieces of the classic windows (LibraryWindow, CustomerWindow, MarketplaceWindow),
+/// built in code on top of Look and Pal. Brushes are read from Pal when asked for, so a piece
+/// built after Pal.Apply takes the new palette. A click handler that throws shows its message
+/// instead of ending the program.
+/// </summary>
+public static class UI {
+  public static Brush Amber { get { return Pal.Changed; } }
+  public static Brush Blue { get { return Pal.Primary; } }
+  public static Brush Ink { get { return Pal.Ink1; } }
+  public static Brush Muted { get { return Pal.Ink2; } }
+  public static Brush Line { get { return Pal.Line1; } }
+  public static Brush Soft { get { return Pal.Surface2; } }
+  public static StackPanel Stack() { return new StackPanel(); }
+  public static TextBlock Text(string text,double size) {
+    var t=Look.Wrap(text,size,Pal.Ink1); t.Margin=new Thickness(0,0,0,6); return t;
+  }
+  public static WrapPanel Row(params UIElement[] items) {
+    var row=new WrapPanel();
+    foreach(var i in items) if(i!=null) row.Children.Add(i);
+    return row;
+  }
+  public static Border Card(UIElement child) { return Look.Card(child); }
+  /// <summary>
+  /// Shows an error from a click or a picker over the window that holds the element, or alone
+  /// when there is none.
+  /// </summary>
+  static void Show(DependencyObject from,Exception e) {
+    var owner=from==null?null:System.Windows.Window.GetWindow(from);
+    if(owner!=null) MessageBox.Show(owner,e.Message,"Evtevik",MessageBoxButton.OK,MessageBoxImage.Warning);
+    else MessageBox.Show(e.Message,"Evtevik",MessageBoxButton.OK,MessageBoxImage.Warning);
+  }
+  /// <summary>
+  /// A bordered face whose fill, edge, padding and content alignment follow the control, so a
+  /// caller's later Background, BorderBrush, Padding or Content shows; hover and focus colour the
+  /// edge by trigger.
+  /// </summary>
+  static ControlTemplate Face(Type type,double radius,bool checkable) {
+    var face=new FrameworkElementFactory(typeof(Border)); face.Name="Face";
+    face.SetValue(Border.CornerRadiusProperty,new CornerRadius(radius));
+    foreach(var p in new[]{Border.BackgroundProperty,Border.BorderBrushProperty,Border.BorderThicknessProperty,Border.PaddingProperty})
+      face.SetBinding(p,new Binding(p.Name){RelativeSource=RelativeSource.TemplatedParent});
+    var content=new FrameworkElementFactory(typeof(ContentPresenter));
+    content.SetBinding(FrameworkElement.HorizontalAlignmentProperty,new Binding("HorizontalContentAlignment"){RelativeSource=RelativeSource.TemplatedParent});
+    content.SetBinding(FrameworkElement.VerticalAlignmentProperty,new Binding("VerticalContentAlignment"){RelativeSource=RelativeSource.TemplatedParent});
+    face.AppendChild(content);
+    var template=new ControlTemplate(type){VisualTree=face};
+    var over=new Trigger{Property=UIElement.IsMouseOverProperty,Value=true};
+    over.Setters.Add(new Setter(Border.BorderBrushProperty,Pal.Focus,"Face"));
+    template.Triggers.Add(over);
+    if(checkable) {
+      var on=new Trigger{Property=System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty,Value=true};
+      on.Setters.Add(new Setter(Border.BackgroundProperty,Pal.Selected,"Face"));
+      on.Setters.Add(new Setter(Border.BorderBrushProperty,Pal.Primary,"Face"));
+      on.Setters.Add(new Setter(Border.BorderThicknessProperty,new Thickness(2),"Face"));
+      template.Triggers.Add(on);
+    }
+    var focus=new Trigger{Property=UIElement.IsKeyboardFocusedProperty,Value=true};
+    focus.Setters.Add(new Setter(Border.BorderBrushProperty,Pal.Focus,"Face"));
+    focus.Setters.Add(new Setter(Border.BorderThicknessProperty,new Thickness(2),"Face"));
+    template.Triggers.Add(focus);
+    var off=new Trigger{Property=UIElement.IsEnabledProperty,Value=false};
+    off.Setters.Add(new Setter(UIElement.OpacityProperty,0.45));
+    template.Triggers.Add(off);
+    return template;
+  }
+  public static Button Button(string text,Action click,bool primary=false) {
+    var b=new Button{Content=text,Template=Face(typeof(Button),8,false),FontFamily=Pal.Sans,FontSize=15,
+      Foreground=primary?Pal.OnPrimary:Pal.Ink1,Background=primary?Pal.Primary:Pal.Surface0,BorderBrush=primary?Pal.Primary:Pal.Line2,
+      BorderThickness=new Thickness(1),Padding=new Thickness(16,8,16,8),Margin=new Thickness(0,4,8,4),MinHeight=36,
+      HorizontalAlignment=HorizontalAlignment.Left,HorizontalContentAlignment=HorizontalAlignment.Center,VerticalContentAlignment=VerticalAlignment.Center,
+      Cursor=Cursors.Hand,FocusVisualStyle=null};
+    AutomationProperties.SetName(b,text);
+    b.Click+=delegate { if(click==null) return; try { click(); } catch(Exception e) { Show(b,e); } };
+    return b;
+  }
+  public static RadioButton ChoiceTile(string label,string group,bool isChecked) {
+    var r=new RadioButton{Content=label,GroupName=group,IsChecked=isChecked,Template=Face(typeof(RadioButton),8,true),FontFamily=Pal.Sans,FontSize=14,
+      Foreground=Pal.Ink1,Background=Pal.Surface0,BorderBrush=Pal.Line2,BorderThickness=new Thickness(1),Padding=new Thickness(12,8,12,8),
+      Margin=new Thickness(0,0,9,9),MinHeight=44,HorizontalContentAlignment=HorizontalAlignment.Center,VerticalContentAlignment=VerticalAlignment.Center,
+      Cursor=Cursors.Hand,FocusVisualStyle=null};
+    AutomationProperties.SetName(r,label);
+    return r;
+  }
+  public static Expander More(string header,UIElement content) {
+    return new Expander{Header=header,Content=content,IsExpanded=false,Foreground=Pal.Ink2};
+  }
+  public static Window Window(string title,double width,double height) {
+    return new Window{Title=title,Width=width,Height=height,WindowStartupLocation=WindowStartupLocation.CenterScreen,Icon=AppIcon(),
+      FontFamily=Pal.Sans,Background=Pal.Surface1,Foreground=Pal.Ink1,UseLayoutRounding=true};
+  }
+  const string ContextKey="Evtevik.UI.PackageContext";
+  /// <summary>
+  /// The content is a grid whose first child is left free for PhotoBackground; above it the
+  /// header, an optional note and package-context line, the scrolling body and the footer.
+  /// </summary>
+  public static void Shell(Window w,string title,string subtitle,UIElement body,UIElement footer,string simulator="",string note="",bool context=false) {
+    var header=new DockPanel{Margin=new Thickness(0,0,0,12)};
+    var badges=Look.Row(simulator=="MSFS2020"||simulator=="MSFSBoth"?Look.Version("2020"):null,simulator=="MSFSBoth"?new Border{Width=6}:null,simulator=="MSFS2024"||simulator=="MSFSBoth"?Look.Version("2024"):null);
+    DockPanel.SetDock(badges,Dock.Right);
+    header.Children.Add(badges);
+    var logo=new Image{Source=Look.Logo(Pal.Ink1),Height=24,Margin=new Thickness(0,0,12,0)};
+    header.Children.Add(Look.Row(logo,Look.Text(title,20,Pal.Ink1,true),string.IsNullOrEmpty(subtitle)?null:Look.Text("  "+subtitle,14,Pal.Ink2)));
+    var top=new StackPanel();
+    top.Children.Add(header);
+    if(!string.IsNullOrEmpty(note)) top.Children.Add(Text(note,13));
+    if(context) { var line=new Border{Margin=new Thickness(0,0,0,12)}; w.Resources[ContextKey]=line; top.Children.Add(line); }
+    var layout=new DockPanel();
+    var head=new Border{Padding=new Thickness(28,18,28,0),Child=top};
+    DockPanel.SetDock(head,Dock.Top);
+    layout.Children.Add(head);
+    var foot=new Border{Background=Pal.Surface0,BorderBrush=Pal.Line1,BorderThickness=new Thickness(0,1,0,0),Padding=new Thickness(28,12,28,12),Child=footer};
+    DockPanel.SetDock(foot,Dock.Bottom);
+    layout.Children.Add(foot);
+    layout.Children.Add(new ScrollViewer{Content=body,Padding=new Thickness(28,0,28,20),VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Focusable=false});
+    var root=new Grid();
+    root.Children.Add(new Border());
+    root.Children.Add(layout);
+    w.Content=root;
+  }
+  public static void PackageContext(Window w,string label,string root,Action action,string actionText) {
+    var line=w.Resources[ContextKey] as Border; if(line==null) return;
+    var row=new DockPanel();
+    if(action!=null) { var b=Button(actionText,action); b.Margin=new Thickness(12,0,0,0); DockPanel.SetDock(b,Dock.Right); row.Children.Add(b); }
+    var text=new StackPanel{VerticalAlignment=VerticalAlignment.Center};
+    text.Children.Add(Look.Text(label,14,Pal.Ink1));
+    if(root!=null) { var path=Look.Text(root,12,Pal.Ink2); path.ToolTip=root; text.Children.Add(path); }
+    row.Children.Add(text);
+    line.Child=row;
+  }
+  public static void PhotoBackground(Window w,Product p) {
+    var root=w.Content as Grid; var photo=Look.Picture("art/"+p.Icao+"-hero.jpg",p.BackgroundJpeg);
+    if(root==null||photo==null) return;
+    root.Children[0]=new Image{Source=photo,Stretch=Stretch.UniformToFill,Opacity=p.BackgroundOpacity/100.0,IsHitTestVisible=false};
+  }
+  public static string AirportTitle(Product p) { return string.IsNullOrEmpty(p.Icao)?p.Name:p.Icao+" · "+p.Name; }
+  public static UIElement AirportHero(Product p) {
+    var hero=new Grid{Margin=new Thickness(0,0,0,14)};
+    var photo=Look.Picture("art/"+p.Icao+"-hero.jpg",p.BackgroundJpeg);
+    var text=new StackPanel{Margin=new Thickness(0,12,0,12)};
+    if(photo!=null) {
+      var image=new Image{Source=photo,Stretch=Stretch.UniformToFill,Height=220};
+      Look.Round(image,14); hero.Children.Add(image);
+      hero.Children.Add(new Border{Background=Pal.Scrim,CornerRadius=new CornerRadius(14)});
+      text.Margin=new Thickness(24,0,24,20); text.VerticalAlignment=VerticalAlignment.Bottom;
+    }
+    var ink=photo!=null?Pal.OnBrand:Pal.Ink1;
+    text.Children.Add(Look.Text(p.Icao,38,photo!=null?Pal.OnBrand:Pal.Primary,true));
+    text.Children.Add(Look.Wrap(p.Name,23,ink));
+    if(!string.IsNullOrWhiteSpace(p.Description)) { var d=Look.Wrap(p.Description,14,photo!=null?Pal.OnScrimMuted:Pal.Ink2); d.Margin=new Thickness(0,6,0,0); text.Children.Add(d); }
+    hero.Children.Add(text);
+    return hero;
+  }
+  public static Window PerformanceNoticeWindow(string text,Window owner) {
+    var w=new Window{Title="Performance notice",Owner=owner,Width=460,SizeToContent=SizeToContent.Height,ResizeMode=ResizeMode.NoResize,
+      WindowStartupLocation=owner==null?WindowStartupLocation.CenterScreen:WindowStartupLocation.CenterOwner,ShowInTaskbar=false,
+      Icon=AppIcon(),FontFamily=Pal.Sans,Background=Pal.Surface1,Foreground=Pal.Ink1};
+    var panel=new StackPanel{Margin=new Thickness(24)};
+    panel.Children.Add(Text(text,14));
+    var ok=Button("OK",delegate { w.Close(); },true); ok.IsDefault=true; ok.MinWidth=100; ok.HorizontalAlignment=HorizontalAlignment.Right;
+    panel.Children.Add(ok);
+    w.Content=panel;
+    return w;
+  }
+  /// <summary>
+  /// Null when the picker is cancelled or fails; a failure is shown to the user.
+  /// </summary>
+  public static string PickFolder(string title,string initial) {
+    var owner=Application.Current==null?null:Application.Current.Windows.OfType<Window>().FirstOrDefault(x=>x.IsActive);
+    try { return Native.PickFolder(title,initial,owner==null?IntPtr.Zero:new WindowInteropHelper(owner).Handle); }
+    catch(Exception e) { Show(owner,e); return null; }
+  }
+  public static void About(Window owner) {
+    var w=new Window{Title="About Evtevik Configurator",Owner=owner,Width=560,Height=560,ResizeMode=ResizeMode.NoResize,
+      WindowStartupLocation=owner==null?WindowStartupLocation.CenterScreen:WindowStartupLocation.CenterOwner,ShowInTaskbar=false,
+      Icon=AppIcon(),FontFamily=Pal.Sans,Background=Pal.Surface1,Foreground=Pal.Ink1};
+    var panel=new DockPanel{Margin=new Thickness(24)};
+    var top=new StackPanel();
+    top.Children.Add(new Image{Source=Look.Logo(Pal.Ink1),Height=28,HorizontalAlignment=HorizontalAlignment.Left,Margin=new Thickness(0,0,0,16)});
+    top.Children.Add(Look.Text("Evtevik Configurator",26,Pal.Ink1,true));
+    top.Children.Add(Text("Version "+System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(3),13));
+    top.Children.Add(Look.Text("Third-party licenses",16,Pal.Ink1,true));
+    DockPanel.SetDock(top,Dock.Top); panel.Children.Add(top);
+    var close=Button("Close",delegate { w.Close(); },true); close.IsCancel=true; close.HorizontalAlignment=HorizontalAlignment.Right;
+    DockPanel.SetDock(close,Dock.Bottom); panel.Children.Add(close);
+    panel.Children.Add(new ScrollViewer{Content=Look.Wrap(LicenseText(),12,Pal.Ink2),VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Focusable=false});
+    w.Content=panel;
+    w.ShowDialog();
+  }
+  public static string LicenseText() {
+    return "SharpCompress 1.0.0 (LZMA decoding of the built-in Marketplace data)\n"+
+      "Copyright (c) 2025 Adam Hathcock\n\n"+
+      "The MIT License (MIT)\n\n"+
+      "Permission is hereby granted, free of charge, to any person obtaining a copy of this software and associated documentation files (the \"Software\"), to deal in the Software without restriction, including without limitation the rights to use, copy, modify, merge, publish, distribute, sublicense, and/or sell copies of the Software, and to permit persons to whom the Software is furnished to do so, subject to the following conditions:\n\n"+
+      "The above copyright notice and this permission notice shall be included in all copies or substantial portions of the Software.\n\n"+
+      "THE SOFTWARE IS PROVIDED \"AS IS\", WITHOUT WARRANTY OF ANY KIND, EXPRESS OR IMPLIED, INCLUDING BUT NOT LIMITED TO THE WARRANTIES OF MERCHANTABILITY, FITNESS FOR A PARTICULAR PURPOSE AND NONINFRINGEMENT. IN NO EVENT SHALL THE AUTHORS OR COPYRIGHT HOLDERS BE LIABLE FOR ANY CLAIM, DAMAGES OR OTHER LIABILITY, WHETHER IN AN ACTION OF CONTRACT, TORT OR OTHERWISE, ARISING FROM, OUT OF OR IN CONNECTION WITH THE SOFTWARE OR THE USE OR OTHER DEALINGS IN THE SOFTWARE.";
+  }
+  public static ImageSource AppIcon() { return Look.Logo(Pal.BrandNavy); }
+  /// <summary>
+  /// Gives every window the app font and themes the tooltips.
+  /// </summary>
+  public static void Theme(Application app) {
+    var style=new Style(typeof(Window));
+    style.Setters.Add(new Setter(Control.FontFamilyProperty,Pal.Sans));
+    app.Resources[typeof(Window)]=style;
+    Look.ToolTips();
   }
 }
 }
