@@ -279,7 +279,9 @@ public static class UI {
     DockPanel.SetDock(badges,Dock.Right);
     header.Children.Add(badges);
     var logo=new Image{Source=Look.Logo(Pal.Ink1),Height=24,Margin=new Thickness(0,0,12,0)};
-    header.Children.Add(Look.Row(logo,Look.Text(title,20,Pal.Ink1,true),string.IsNullOrEmpty(subtitle)?null:Look.Text("  "+subtitle,14,Pal.Ink2)));
+    var sub=string.IsNullOrEmpty(subtitle)?null:Look.Text(subtitle,14,Pal.Ink2);
+    if(sub!=null) sub.Margin=new Thickness(12,0,0,0);
+    header.Children.Add(Look.Row(logo,Look.Text(title,20,Pal.Ink1,true),sub));
     var top=new StackPanel();
     top.Children.Add(header);
     if(!string.IsNullOrEmpty(note)) top.Children.Add(Text(note,13));
@@ -323,9 +325,8 @@ public static class UI {
       hero.Children.Add(new Border{Background=Pal.Scrim,CornerRadius=new CornerRadius(14)});
       text.Margin=new Thickness(24,0,24,20); text.VerticalAlignment=VerticalAlignment.Bottom;
     }
-    var ink=photo!=null?Pal.OnBrand:Pal.Ink1;
     text.Children.Add(Look.Text(p.Icao,38,photo!=null?Pal.OnBrand:Pal.Primary,true));
-    text.Children.Add(Look.Wrap(p.Name,23,ink));
+    text.Children.Add(Look.Wrap(p.Name,23,photo!=null?Pal.OnBrand:Pal.Ink1));
     if(!string.IsNullOrWhiteSpace(p.Description)) { var d=Look.Wrap(p.Description,14,photo!=null?Pal.OnScrimMuted:Pal.Ink2); d.Margin=new Thickness(0,6,0,0); text.Children.Add(d); }
     hero.Children.Add(text);
     return hero;
