@@ -9,12 +9,6 @@ namespace Evtevik.Tests
 {
     public class RuleTests
     {
-        static string Text()
-        {
-            using (var s = typeof(Product).Assembly.GetManifestResourceStream("definition.json"))
-            using (var r = new StreamReader(s)) return r.ReadToEnd();
-        }
-
         [Fact]
         public void ValidateRefusesAmbiguousUnknownAndUnsafeDefinitions()
         {
@@ -58,9 +52,9 @@ namespace Evtevik.Tests
         [Fact]
         public void ReadingAProductNeedsEveryFieldWithItsExactName()
         {
-            Assert.Equal("Missing or unknown fields in Product. Reopen a supported project file.", Assert.Throws<Exception>(() => Data.Read<Product>(Text().Replace("\"Icao\"", "\"ICAO\""))).Message);
-            Assert.Equal("Missing or unknown fields in Group. Reopen a supported project file.", Assert.Throws<Exception>(() => Data.Read<Product>(Text().Replace("\"NoneLabel\": \"Off\",", ""))).Message);
-            Assert.Equal("Project numbers must be integers.", Assert.Throws<Exception>(() => Data.Read<Product>(Text().Replace("\"BackgroundOpacity\": 14", "\"BackgroundOpacity\": 14.5"))).Message);
+            Assert.Equal("Missing or unknown fields in Product. Reopen a supported project file.", Assert.Throws<Exception>(() => Data.Read<Product>(Sample.DefinitionText().Replace("\"Icao\"", "\"ICAO\""))).Message);
+            Assert.Equal("Missing or unknown fields in Group. Reopen a supported project file.", Assert.Throws<Exception>(() => Data.Read<Product>(Sample.DefinitionText().Replace("\"NoneLabel\": \"Off\",", ""))).Message);
+            Assert.Equal("Project numbers must be integers.", Assert.Throws<Exception>(() => Data.Read<Product>(Sample.DefinitionText().Replace("\"BackgroundOpacity\": 14", "\"BackgroundOpacity\": 14.5"))).Message);
         }
     }
 }

@@ -16,11 +16,13 @@ namespace Evtevik.Tests
         public static readonly string S1 = "11111111-0000-0000-0000-000000000001", S2 = "11111111-0000-0000-0000-000000000002", S3 = "11111111-0000-0000-0000-000000000003",
             A1 = "22222222-0000-0000-0000-000000000001", A2 = "22222222-0000-0000-0000-000000000002", Car = "33333333-0000-0000-0000-000000000001", Bench = "44444444-0000-0000-0000-000000000001";
 
-        public static Product Definition()
+        public static string DefinitionText()
         {
             using (var s = typeof(Product).Assembly.GetManifestResourceStream("definition.json"))
-            using (var r = new StreamReader(s)) return Data.Read<Product>(r.ReadToEnd());
+            using (var r = new StreamReader(s)) return r.ReadToEnd();
         }
+
+        public static Product Definition() { return Data.Read<Product>(DefinitionText()); }
 
         public static string Temp()
         {
