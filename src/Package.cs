@@ -20,10 +20,15 @@ namespace Evtevik
     {
         public static void Capture(Product p, string root)
         {
+            // Files are hashed the way Read compares them, under the same runtime context.
+            RuntimeCatalog.Activate(root);
             // The RenameOnly branch hashes whichever name exists and clears the manifest hash and
-            // anchors, so Read later checks only the files.
+            // anchors, so Read later checks only the files. Like the other branch, it assigns
+            // the hashes only after every file has passed.
             if (p.RenameOnly)
             {
+                var hashes = new List<string>();
+                var sizes = new List<long>();
                 foreach (var f in p.Files)
                 {
                     var active = Data.Safe(root, f.Path);
@@ -31,8 +36,13 @@ namespace Evtevik
                     if (File.Exists(active) == File.Exists(off))
                         throw new Exception("Expected one active or inactive file: " + f.Path);
                     var path = File.Exists(active) ? active : off;
-                    f.Hash = Data.Hash(path);
-                    f.Size = new FileInfo(path).Length;
+                    hashes.Add(Instancing.Enabled(p) || Density.Enabled(p) ? Instancing.Hash(f.Path, path) : Data.Hash(path));
+                    sizes.Add(new FileInfo(path).Length);
+                }
+                for (int i = 0; i < p.Files.Count; i++)
+                {
+                    p.Files[i].Hash = hashes[i];
+                    p.Files[i].Size = sizes[i];
                 }
                 p.ManifestHash = "";
                 p.Anchors.Clear();
@@ -59,7 +69,7 @@ namespace Evtevik
                 if (File.Exists(active) == File.Exists(off))
                     throw new Exception("Expected exactly one active/inactive file: " + f.Path);
                 var path = File.Exists(active) ? active : off;
-                fileHashes.Add(Data.Hash(path));
+                fileHashes.Add(Instancing.Enabled(p) || Density.Enabled(p) ? Instancing.Hash(f.Path, path) : Data.Hash(path));
                 fileSizes.Add(new FileInfo(path).Length);
             }
             p.ManifestHash = manifestHash;

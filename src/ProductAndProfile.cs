@@ -188,7 +188,6 @@ namespace Evtevik
             // Prepare runs before hashing because each hash reads the file that
             // RuntimeCatalog.Actual returns for the path.
             RuntimeCatalog.Prepare(p, root, result.DetectedSimulator, missing);
-            p.Anchors.Clear();
             foreach (var file in p.Files.Where(f => !missing.Contains(f.Id)))
                 file.Hash = Instancing.Hash(file.Path, RuntimeCatalog.Actual(root, file.Path));
             // Validate can add instancing and density groups, so it runs before groups are checked

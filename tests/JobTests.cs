@@ -165,6 +165,18 @@ namespace Evtevik.Tests
             var p = Sample.Bound(root, "MSFS2024");
             var scan = Package.Read(p, root, true);
             Assert.Null(scan.Selection);
+            // Capturing the unchanged package records the hashes that Read compares, in both modes;
+            // a product that is not rename-only lists disabled files under their ".off" names.
+            foreach (var renameOnly in new[] { true, false })
+            {
+                var q = Sample.Bound(root, "MSFS2024");
+                q.RenameOnly = renameOnly; q.Simulator = "MSFS2024";
+                if (!renameOnly) File.WriteAllText(Path.Combine(root, "layout.json"), Data.Json(new Dictionary<string, object> { { "content",
+                    Directory.GetFiles(root, "*.bgl*", SearchOption.AllDirectories).Select(f => new Dictionary<string, object> { { "path", f.Substring(root.Length + 1).Replace('\\', '/') }, { "size", new FileInfo(f).Length } }).ToList() } }));
+                Package.Capture(q, root);
+                Assert.Equal(scan.State, Package.Read(q, root, true).State);
+            }
+            File.WriteAllText(Path.Combine(root, "layout.json"), scan.Layout);
             var chosen = new Dictionary<string, string>(scan.SuggestedSelection) { ["runway"] = "taxiway" };
             var after = Rules.Resolve(p, chosen);
             Assert.False(after["v1"]); Assert.True(after["v2"]); Assert.True(after["@instancing"]);
