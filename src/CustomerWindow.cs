@@ -198,10 +198,11 @@ namespace Evtevik {
         /// In library mode the folder action means going back to the list, so it just closes.
         /// Otherwise the picked folder is canonicalised and test-read with a fresh binding before
         /// root changes, so a folder that fails leaves the current one loaded and only reports the
-        /// error.
+        /// error. Like every button action, picking a folder is ignored while busy.
         /// </summary>
         private void Locate() {
             if (libraryMode) { Window.Close(); return; }
+            if (busy) return;
             string folder = UI.PickFolder("Select your " + (p.Simulator == "MSFSBoth" ? "MSFS 2020 / MSFS 2024" : p.Simulator.Replace("MSFS", "MSFS ")) + " Evtevik " + p.Name + " folder", Directory.Exists(root) ? root : "");
             // Null means the picker was cancelled; nothing changes.
             if (folder == null) return;
@@ -579,7 +580,7 @@ namespace Evtevik {
                 pulse = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1.6) };
                 pulse.Tick += (_, __) => { pulse.Stop(); apply.Content = "Apply changes"; };
                 pulse.Start();
-            } catch (Exception error) { Notify(error.Message, true); apply.Content = "Apply changes"; }
+            } catch (Exception error) { busy = false; Notify(error.Message, true); apply.Content = "Apply changes"; }
             finally { busy = false; body.IsEnabled = true; apply.IsEnabled = scan != null && Rules.SelectionErrors(p, selected).Count == 0; }
         }
     }

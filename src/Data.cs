@@ -120,13 +120,13 @@ namespace Evtevik {
     }
     /// <summary>
     /// Writes UTF-8 without a BOM to a uniquely named temp file (CreateNew) and flushes it to disk
-    /// before swapping it in. The finally block removes the temp file if the move or replace left
-    /// it behind.
+    /// before swapping it in. The finally block removes the temp file if the write, move or replace
+    /// left it behind.
     /// </summary>
     public static void Save(string path,string text){
       var temp=path+"."+Guid.NewGuid().ToString("N")+".tmp";
-      using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){var bytes=new UTF8Encoding(false).GetBytes(text);stream.Write(bytes,0,bytes.Length);stream.Flush(true);}
-      try{if(File.Exists(path))ReplaceFile(temp,path);else File.Move(temp,path);}
+      try{using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){var bytes=new UTF8Encoding(false).GetBytes(text);stream.Write(bytes,0,bytes.Length);stream.Flush(true);}
+      if(File.Exists(path))ReplaceFile(temp,path);else File.Move(temp,path);}
       finally{if(File.Exists(temp))File.Delete(temp);}
     }
     /// <summary>

@@ -559,14 +559,15 @@ namespace Evtevik
             return context;
         }
         /// <summary>
-        /// Leaves current pointing at c whatever the outcome. It compares Instancing.Hash of each
-        /// file on disk with the stored density hash, and any exception counts as no match.
+        /// Leaves current pointing at c on a match and at null otherwise. It compares
+        /// Instancing.Hash of each file on disk with the stored density hash, and any exception
+        /// counts as no match.
         /// </summary>
         private static bool Matches(RuntimeContext c)
         {
             current = c;
-            try { foreach (string rel in c.Paths) if (Instancing.Hash(rel, Actual(c.Root, rel)) != c.Density[rel].Hash) return false; return true; }
-            catch { return false; }
+            try { foreach (string rel in c.Paths) if (Instancing.Hash(rel, Actual(c.Root, rel)) != c.Density[rel].Hash) { current = null; return false; } return true; }
+            catch { current = null; return false; }
         }
         /// <summary>
         /// Runs entirely under Gate. The cached context is reused if its simulator, BGL paths,
