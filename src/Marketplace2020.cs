@@ -1,298 +1,778 @@
 /*
- * Builds the WPF settings window for the MSFS 2020 Marketplace copy of the airport and holds the
- * native helpers it relies on. On construction the window sets shipped defaults, overlays any
- * saved options from Marketplace2020.Read, and keeps the people controls in step with the interior
- * choice. The buttons only change the controls until Apply turns them into a MarketplaceOptions
- * object, or into null for a restore, and passes it to Marketplace2020.Apply. Native wraps the
- * shell folder picker and kernel32 file calls. They resolve a folder's final path, hold files open
- * exclusively, give a volume-and-index identity, and rename a file by handle only after its hash
- * matches.
+ * Builds and manages a companion package in the simulator's Community folder that overrides one
+ * scenery file of a recognised store-installed airport package. Apply checks the installation with
+ * IsMarketplace and Community and validates any existing companion with CheckedExisting. It then
+ * stages new content under a process-wide mutex: Build filters placement records out of an
+ * embedded BGL, and WriteAnimation and WriteTextures add the animated-people payload. Finally it
+ * swaps the staged folder into place, keeping a backup until the move succeeds. Reset and Read
+ * reuse the same installation checks and the folder name held in Folder, and every file written is
+ * verified by SHA-256 against embedded reference hashes.
  */
+using Microsoft.Win32;
+using SevenZip.Compression.LZMA;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
-using System.Runtime.InteropServices;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32.SafeHandles;
-using File = System.IO.File;
 
 namespace Evtevik
 {
-    public sealed class MarketplaceWindow
+    /// <summary>
+    /// Plain data record for a file entry; every field is public and has a default, so a new
+    /// instance is usable without further setup.
+    /// </summary>
+    public class ManagedFile
     {
-        public readonly Window Window;
-        readonly string root;
-        readonly ComboBox runway, people, boats, interior;
-        readonly Slider density;
-        readonly TextBlock amount, status;
-
+        public bool OptionalModule;
+        public long Size;
+        public bool Required;
+        public string Match = "File";
         /// <summary>
-        /// Expects the install folder of the Marketplace package. Every read and write goes through
-        /// this root.
+        /// Each new instance gets a fresh random identifier in "N" format: 32 hex digits with no
+        /// hyphens.
         /// </summary>
-        public MarketplaceWindow(string installed)
-        {
-            root = installed;
-            Window = UI.Window("Evtevik Configurator · LIPZ · MSFS 2020 Marketplace", 850, 780);
-            var b = UI.Stack();
-            b.Children.Add(UI.Text("Venice Marco Polo", 30));
-            b.Children.Add(UI.Text("Marketplace · MSFS 2020 · 1.0.4 / 1.0.5 test", 16));
-            status = UI.Text("Experimental: restart MSFS after applying. Scene options need simulator testing.", 14);
-            status.Foreground = UI.Amber;
-            b.Children.Add(status);
-            runway = Choice(b, "Runway operations", new[] { "Both runways (04L/22R, 04R/22L)", "Single runway (04R/22L)" });
-            people = Choice(b, "People", new[] { "Off", "Static", "Animated (experimental)" });
-            b.Children.Add(UI.Text("People density", 18));
-            var d = new StackPanel { Orientation = Orientation.Horizontal };
-            // Snapping to whole ticks keeps the value an integer from 0 to 100, so the (int) casts
-            // below and in Apply lose nothing.
-            density = new Slider { Minimum = 0, Maximum = 100, Value = 50, Width = 350, TickFrequency = 1, IsSnapToTickEnabled = true, Margin = new Thickness(0, 5, 15, 15) };
-            amount = UI.Text("50%", 16); density.ValueChanged += delegate { amount.Text = ((int)density.Value) + "%"; };
-            d.Children.Add(density); d.Children.Add(amount); b.Children.Add(d);
-            boats = Choice(b, "Boat traffic", new[] { "Off", "On" });
-            interior = Choice(b, "Terminal interior", new[] { "Partial", "Full" });
-            // These shipped defaults are set before the saved settings are read. A missing or
-            // failed read therefore leaves Static people, boats on, Full interior and both
-            // runways.
-            people.SelectedIndex = 1; boats.SelectedIndex = 1; interior.SelectedIndex = 1; runway.SelectedIndex = 0;
-            try
-            {
-                var s = Marketplace2020.Read(root);
-                if (s != null)
-                {
-                    // Runway is stored one-based, so a saved 2 selects index 1, the single-runway
-                    // entry.
-                    runway.SelectedIndex = s.Options.Runway - 1;
-                    // Any People string other than "off" or "static" maps to Animated.
-                    people.SelectedIndex = s.Options.People == "off" ? 0 : s.Options.People == "static" ? 1 : 2;
-                    density.Value = s.Options.Density;
-                    boats.SelectedIndex = s.Options.Boats ? 1 : 0;
-                    interior.SelectedIndex = s.Options.Interior ? 1 : 0;
-                }
-                else status.Text = "Marketplace default is active. Settings below are not applied until you select Apply changes.";
-            }
-            catch (Exception e) { status.Text = e.Message; }
-            // Interior index 0 is Partial. Choosing it forces People to Off and disables both
-            // people controls. Density is enabled only when the interior is Full and People is not
-            // Off.
-            Action updatePeople = delegate
-            {
-                bool full = interior.SelectedIndex == 0;
-                if (full) { people.SelectedIndex = 0; status.Text = "People are off with a partial interior. Apply changes to save."; }
-                people.IsEnabled = !full;
-                density.IsEnabled = !full && people.SelectedIndex != 0;
-            };
-            // The handlers are attached after loading, so filling the controls from saved data
-            // fires none of them.
-            interior.SelectionChanged += delegate { updatePeople(); };
-            people.SelectionChanged += delegate { density.IsEnabled = interior.SelectedIndex != 0 && people.SelectedIndex != 0; };
-            // Runs once to enforce the rule on the loaded state. With a saved Partial interior,
-            // this also replaces the status text.
-            updatePeople();
-            b.Children.Add(UI.Button("Performance Priority", delegate
-            {
-                // Setting the interior to Partial fires updatePeople, which disables the people
-                // controls.
-                people.SelectedIndex = 0; boats.SelectedIndex = 0; interior.SelectedIndex = 0;
-                status.Text = "Performance Priority selected. Apply changes to save it.";
-            }, false));
-            var a = new StackPanel { Orientation = Orientation.Horizontal };
-            a.Children.Add(UI.Button("Apply changes", delegate { Apply(false); }, true));
-            a.Children.Add(UI.Button("Restore Marketplace default", delegate { Apply(true); }, false));
-            a.Children.Add(UI.Button("Default configuration", delegate
-            {
-                // People is set before the interior. The later change to Full fires updatePeople,
-                // which re-enables People and Density because People is then Static.
-                runway.SelectedIndex = 0; people.SelectedIndex = 1; density.Value = 50; boats.SelectedIndex = 1; interior.SelectedIndex = 1;
-                status.Text = "Default configuration selected. Apply changes to save it.";
-            }, false));
-            a.Children.Add(UI.Button("Your airports", delegate { Window.Close(); }, false));
-            UI.Shell(Window, "Airport Configurator", "", b, a, "MSFS2020", "", false);
-        }
-
-        /// <summary>
-        /// Adds a caption and then an empty combo box to the panel. The caller must set
-        /// SelectedIndex.
-        /// </summary>
-        static ComboBox Choice(StackPanel body, string name, string[] values)
-        {
-            body.Children.Add(UI.Text(name, 18));
-            var c = new ComboBox { Width = 480, HorizontalAlignment = HorizontalAlignment.Left };
-            foreach (string value in values) c.Items.Add(value);
-            body.Children.Add(c); return c;
-        }
-
-        /// <summary>
-        /// The restore path passes null options. A failure shows a warning box and leaves the
-        /// status text unchanged.
-        /// </summary>
-        void Apply(bool restore)
-        {
-            try
-            {
-                // These mappings invert the ones used when loading: index plus one for the runway,
-                // and the same three People strings.
-                var o = restore ? null : new MarketplaceOptions {
-                    Runway = runway.SelectedIndex + 1,
-                    People = people.SelectedIndex == 0 ? "off" : people.SelectedIndex == 1 ? "static" : "animated",
-                    Density = (int)density.Value, Boats = boats.SelectedIndex == 1, Interior = interior.SelectedIndex == 1 };
-                Marketplace2020.Apply(root, o, false);
-                status.Text = restore ? "Marketplace default restored. Restart MSFS." : "Saved. Restart MSFS to load the selected settings.";
-                MessageBox.Show(status.Text, "Evtevik Configurator", MessageBoxButton.OK, MessageBoxImage.Information);
-            }
-            catch (Exception e) { MessageBox.Show(e.Message, "Evtevik · Could not apply", MessageBoxButton.OK, MessageBoxImage.Warning); }
-        }
+        public string Id = Guid.NewGuid().ToString("N");
+        public string Path = "";
+        public string Hash = "";
+        public string Description = "";
     }
 
-    public static class Native
+    /// <summary>
+    /// User choices for the companion package; the defaults are runway layout 1, density 50, static
+    /// people, and boats and interior both shown.
+    /// </summary>
+    public sealed class MarketplaceOptions
     {
-        [ComImport, Guid("42f85136-db7e-439c-85f1-e4075d135fc8"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-        interface IFileDialog
-        {
-            [PreserveSig] int Show(IntPtr owner); void SetFileTypes(uint count, IntPtr filters); void SetFileTypeIndex(uint index); void GetFileTypeIndex(out uint index); void Advise(IntPtr events, out uint cookie); void Unadvise(uint cookie); void SetOptions(uint options); void GetOptions(out uint options); void SetDefaultFolder(IShellItem item); void SetFolder(IShellItem item); void GetFolder(out IShellItem item); void GetCurrentSelection(out IShellItem item); void SetFileName([MarshalAs(UnmanagedType.LPWStr)] string name); void GetFileName(out IntPtr name); void SetTitle([MarshalAs(UnmanagedType.LPWStr)] string title); void SetOkButtonLabel([MarshalAs(UnmanagedType.LPWStr)] string text); void SetFileNameLabel([MarshalAs(UnmanagedType.LPWStr)] string text); void GetResult(out IShellItem item); void AddPlace(IShellItem item, int location); void SetDefaultExtension([MarshalAs(UnmanagedType.LPWStr)] string extension); void Close(int result); void SetClientGuid(ref Guid guid); void ClearClientData(); void SetFilter(IntPtr filter);
-        }
-        [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown), Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe")]
-        interface IShellItem
-        {
-            void BindToHandler(IntPtr context, ref Guid handler, ref Guid iid, out IntPtr result); void GetParent(out IShellItem parent); void GetDisplayName(uint kind, out IntPtr name); void GetAttributes(uint mask, out uint attributes); void Compare(IShellItem item, uint hint, out int order);
-        }
+        public int Runway = 1;
+        public int Density = 50;
+        public string People = "static";
+        public bool Boats = true;
+        public bool Interior = true;
+    }
+
+    /// <summary>
+    /// Persisted as evtevik-marketplace-state.json inside the companion; CheckedExisting accepts
+    /// only Schema 1 with non-null Options, and Textures stays null unless people are animated.
+    /// </summary>
+    public sealed class MarketplaceState
+    {
+        public int Schema = 1;
+        public MarketplaceOptions Options;
+        public string BglHash = "";
+        public string AnimationHash = "";
+        public Dictionary<string, string> Textures;
+    }
+
+    public static class Marketplace2020
+    {
         /// <summary>
-        /// PreserveSig false turns a failing result into a thrown exception instead of a returned
-        /// code.
+        /// Name of the companion folder created under Community; Apply, Reset, Read and
+        /// HasCompanion all locate the package through it.
         /// </summary>
-        [DllImport("shell32.dll", CharSet = CharSet.Unicode, PreserveSig = false)]
-        static extern void SHCreateItemFromParsingName(string path, IntPtr context, ref Guid iid, [MarshalAs(UnmanagedType.Interface)] out IShellItem item);
+        public const string Folder = "zz-evtevik-lipz-marketplace-control";
         /// <summary>
-        /// Returns the chosen folder path, or null if the user cancels. An initial path is used
-        /// only if it exists as a directory.
+        /// Expected lowercase hex SHA-256 of the decompressed embedded data for runway layout 1,
+        /// compared in Build.
         /// </summary>
-        public static string PickFolder(string title, string initial, IntPtr owner)
+        const string Ref1 = "c0058fe86d9758b052d0f71392e58e93b254b21b6d45e617acb3b4221de86510";
+        const string Ref2 = "90580199050d1adab4d77f4b8c0c2e081814de3629c3ed1905aea9f961b4f909";
+        /// <summary>
+        /// Expected SHA-256 of the animated-people file, checked both on the source payload and on
+        /// the copy written into the companion.
+        /// </summary>
+        const string Anim = "4be192426da0dd8bf563492b2dad83f487009c911dce4fb564e4cf69c30cc728";
+
+        /// <summary>
+        /// Recognises a supported installation: the folder name, the creator, a title containing
+        /// LIPZ, an exact package_version of 1.0.4 or 1.0.5, the simulator read from the manifest,
+        /// and at least one .fsarchive file under Scenery must all match. Any exception, such as an
+        /// unreadable manifest, yields false rather than propagating.
+        /// </summary>
+        public static bool IsMarketplace(string root)
         {
-            IFileDialog dialog = (IFileDialog)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("DC1C5A9C-E88A-4DDE-A5A1-60F82A20AEF7")));
-            IShellItem folder = null, selected = null; IntPtr value = IntPtr.Zero;
             try
             {
-                uint options; dialog.GetOptions(out options);
-                // OR-ing onto the dialog's current options keeps its existing flags.
-                dialog.SetOptions(options | 0x20 | 0x40 | 0x800 | 0x8 | 0x02000000);
-                dialog.SetTitle(title); dialog.SetOkButtonLabel("Select airport folder");
-                if (!string.IsNullOrEmpty(initial) && Directory.Exists(initial))
-                {
-                    Guid iid = new Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe");
-                    SHCreateItemFromParsingName(Path.GetFullPath(initial), IntPtr.Zero, ref iid, out folder);
-                    dialog.SetFolder(folder);
-                }
-                int result = dialog.Show(owner);
-                if (result == unchecked((int)0x800704C7)) return null; // User cancelled
-                // Any other negative result is rethrown as an exception. A non-negative result
-                // goes on to read the selection.
-                if (result < 0) Marshal.ThrowExceptionForHR(result);
-                dialog.GetResult(out selected); selected.GetDisplayName(0x80058000, out value);
-                // The display-name buffer is copied into a managed string here. The finally block
-                // then frees it with FreeCoTaskMem and releases each COM object, on the cancel
-                // return as well.
-                return Marshal.PtrToStringUni(value);
+                var m = AirportCatalog.Manifest(root);
+                string scenery = Path.Combine(root, "Scenery");
+                return Path.GetFileName(root.TrimEnd('\\', '/')).Equals("zendeza-evtevik-airport-lipz-venice", StringComparison.OrdinalIgnoreCase)
+                    && AirportCatalog.Value(m, "creator").Equals("Evtevik", StringComparison.OrdinalIgnoreCase)
+                    && AirportCatalog.Value(m, "title").IndexOf("LIPZ", StringComparison.OrdinalIgnoreCase) >= 0
+                    && new[] { "1.0.4", "1.0.5" }.Contains(AirportCatalog.Value(m, "package_version"))
+                    && Profiles.SimulatorFromManifest(m) == "MSFS2020"
+                    && Directory.Exists(scenery) && Directory.GetFiles(scenery, "*.fsarchive").Length > 0;
             }
-            finally { if (value != IntPtr.Zero) Marshal.FreeCoTaskMem(value); if (selected != null) Marshal.ReleaseComObject(selected); if (folder != null) Marshal.ReleaseComObject(folder); Marshal.ReleaseComObject(dialog); }
+            catch
+            {
+                return false;
+            }
         }
 
         /// <summary>
-        /// The field order matches the Win32 structure returned by GetFileInformationByHandle and
-        /// must not change.
+        /// Derives the Community folder from the package path, which must sit at
+        /// &lt;base&gt;\Official\OneStore|Steam\&lt;package&gt;. For example, X\Official\Steam\pkg
+        /// gives the variable pkg X\Official\Steam and store X\Official, and the result is
+        /// X\Community, which must already exist.
         /// </summary>
-        struct Info
+        public static string Community(string root)
         {
-            public uint Attributes;
-            public System.Runtime.InteropServices.ComTypes.FILETIME Created, Accessed, Written;
-            public uint Volume, SizeHigh, SizeLow, Links, IndexHigh, IndexLow;
-        }
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        static extern SafeFileHandle CreateFile(string path, uint access, uint share, IntPtr security, uint creation, uint flags, IntPtr template);
-        [DllImport("kernel32.dll", SetLastError = true)]
-        static extern bool GetFileInformationByHandle(SafeFileHandle handle, out Info info);
-        [DllImport("kernel32.dll", SetLastError = true)]
-        static extern bool SetFileInformationByHandle(SafeFileHandle handle, int kind, IntPtr data, uint length);
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        static extern uint GetFinalPathNameByHandle(SafeFileHandle handle, StringBuilder path, uint length, uint flags);
-        /// <summary>
-        /// Returns the full path unchanged when it is not an existing directory. Otherwise it opens
-        /// the directory and asks Windows for its final path.
-        /// </summary>
-        public static string CanonicalRoot(string path)
-        {
-            path = Path.GetFullPath(path);
-            if (!Directory.Exists(path)) return path;
-            using (SafeFileHandle handle = CreateFile(path, 0, 7, IntPtr.Zero, 3, 0x02000000, IntPtr.Zero))
+            string pkg = Directory.GetParent(Path.GetFullPath(root)).FullName;
+            string store = Directory.GetParent(pkg).FullName;
+            if (!Path.GetFileName(store).Equals("Official", StringComparison.OrdinalIgnoreCase))
             {
-                if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Cannot open the airport folder.");
-                StringBuilder builder = new StringBuilder(32768);
-                uint length = GetFinalPathNameByHandle(handle, builder, (uint)builder.Capacity, 0);
-                // A length equal to or above the buffer capacity means the path did not fit, and
-                // it is treated as a failure.
-                if (length == 0 || length >= builder.Capacity) throw new Win32Exception(Marshal.GetLastWin32Error(), "Cannot resolve the airport folder.");
-                string final = builder.ToString();
-                // Strips the long-path prefix. For example, \\?\UNC\server\share becomes
-                // \\server\share, and \\?\C:\Games becomes C:\Games.
-                if (final.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase)) return @"\\" + final.Substring(8);
-                return final.StartsWith(@"\\?\", StringComparison.Ordinal) ? final.Substring(4) : final;
+                throw new Exception("Select the installed MSFS 2020 Marketplace package in Official/OneStore or Official/Steam.");
+            }
+            string variant = Path.GetFileName(pkg);
+            if (!new[] { "OneStore", "Steam" }.Contains(variant, StringComparer.OrdinalIgnoreCase))
+            {
+                throw new Exception("Unsupported simulator installation.");
+            }
+            string community = Path.Combine(Directory.GetParent(store).FullName, "Community");
+            if (!Directory.Exists(community))
+            {
+                throw new Exception("MSFS 2020 Community folder not found.");
+            }
+            return community;
+        }
+
+        /// <summary>
+        /// Returns a gzip-compressed manifest resource fully decompressed into memory, and throws
+        /// if the resource is absent.
+        /// </summary>
+        static byte[] Resource(string name)
+        {
+            using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
+            {
+                if (stream == null)
+                {
+                    throw new Exception("Missing built-in Marketplace data: " + name);
+                }
+                using (var gzip = new GZipStream(stream, CompressionMode.Decompress))
+                using (var memory = new MemoryStream())
+                {
+                    gzip.CopyTo(memory);
+                    return memory.ToArray();
+                }
             }
         }
+
         /// <summary>
-        /// Files are opened with share argument 0, which makes the returned handle exclusive. The
-        /// caller owns and must dispose it.
+        /// Returns SHA-256 as 64 lowercase hex characters without separators, the same form as the
+        /// reference constants and the stored state hashes.
         /// </summary>
-        public static SafeFileHandle Open(string path, bool directory, bool writable = false)
+        static string Hash(byte[] bytes)
         {
-            SafeFileHandle h = CreateFile(path, directory ? 0x80000000 : writable ? 0xC0010000 : 0x80010000, directory ? 3u : 0, IntPtr.Zero, 3, 0x00200000 | (directory ? 0x02000000u : 0), IntPtr.Zero);
-            if (h.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Cannot exclusively protect " + path);
-            Info i; if (!GetFileInformationByHandle(h, out i)) { h.Dispose(); throw new Win32Exception(Marshal.GetLastWin32Error()); }
-            // Rejects an item whose attribute bit 0x400 is set, and any file whose link count is
-            // not 1. The handle is disposed before throwing so it does not leak.
-            if ((i.Attributes & 0x400) != 0 || (!directory && i.Links != 1)) { h.Dispose(); throw new Exception("Links are not supported: " + path); }
-            return h;
-        }
-        /// <summary>
-        /// Builds "volume-index" from the folder's file information. For example, volume 0xabcd and
-        /// index 0x1f2 give "0000abcd-00000000000001f2".
-        /// </summary>
-        public static string Identity(string root) { using (SafeFileHandle h = Open(root, true)) { Info i; if (!GetFileInformationByHandle(h, out i)) throw new Win32Exception(); return i.Volume.ToString("x8") + "-" + i.IndexHigh.ToString("x8") + i.IndexLow.ToString("x8"); } }
-        /// <summary>
-        /// The file is hashed and renamed through one exclusive handle, so the content that was
-        /// checked is the content that gets renamed.
-        /// </summary>
-        public static void Rename(string from, string to, string expectedHash, string mutablePath = null)
-        {
-            using (SafeFileHandle h = Open(from, false))
-            using (FileStream stream = new FileStream(h, FileAccess.Read))
-            using (SHA256 sha = SHA256.Create())
+            using (var sha = SHA256.Create())
             {
-                // The default hash is lowercase hex without dashes, and the comparison is ordinal.
-                // An expected hash in uppercase therefore never matches.
-                string actual = mutablePath == null ? BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant() : Instancing.HashStream(mutablePath, stream);
-                if (actual != expectedHash) throw new Exception("File changed before rename: " + from);
-                // The buffer holds a header, then the UTF-16 target path, then two terminating
-                // zero bytes. For example, on 64-bit "C:\a" is 8 bytes, so the length is 20 + 8 +
-                // 2 = 30.
-                byte[] name = Encoding.Unicode.GetBytes(Path.GetFullPath(to)); int offset = IntPtr.Size == 8 ? 20 : 12; int length = offset + name.Length + 2;
-                IntPtr data = Marshal.AllocHGlobal(length);
+                return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
+            }
+        }
+
+        /// <summary>
+        /// Streams the file through SHA-256 instead of loading it whole, which matters for the
+        /// large animation file; the output format matches Hash.
+        /// </summary>
+        static string HashPath(string path)
+        {
+            using (var file = File.OpenRead(path))
+            using (var sha = SHA256.Create())
+            {
+                return BitConverter.ToString(sha.ComputeHash(file)).Replace("-", "").ToLowerInvariant();
+            }
+        }
+
+        /// <summary>
+        /// Loads the GUID lists from an uncompressed JSON resource and indexes each category into a
+        /// case-insensitive set; Build looks up the "people", "boat" and "interior" keys.
+        /// </summary>
+        static Dictionary<string, HashSet<string>> Guids()
+        {
+            using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("market-guids.json"))
+            using (var reader = new StreamReader(stream))
+            {
+                return Data.Read<Dictionary<string, string[]>>(reader.ReadToEnd())
+                    .ToDictionary(x => x.Key, x => new HashSet<string>(x.Value, StringComparer.OrdinalIgnoreCase));
+            }
+        }
+
+        static Dictionary<string, DensityFile> Specs()
+        {
+            // The parsed dictionary is copied with a case-insensitive comparer so that lookups by
+            // scenery path ignore letter case.
+            return new Dictionary<string, DensityFile>(Data.Read<Dictionary<string, DensityFile>>(Encoding.UTF8.GetString(Resource("market-density.gz"))), StringComparer.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Produces the filtered scenery bytes. The embedded layout is checked against its
+        /// reference hash and the density catalog, and every record in the single placement
+        /// subsection is walked in order. Enabled records are copied back-to-back into a
+        /// zero-cleared region of a same-length copy, and the table header is then patched with the
+        /// new record count and byte size.
+        /// </summary>
+        public static byte[] Build(MarketplaceOptions o)
+        {
+            // Accepted input: runway 1 or 2, density 0 to 100 inclusive, and people exactly "off",
+            // "static" or "animated" (case-sensitive); anything else, including null, throws.
+            if (o == null || (o.Runway != 1 && o.Runway != 2) || o.Density < 0 || o.Density > 100
+                || !new[] { "off", "static", "animated" }.Contains(o.People))
+            {
+                throw new Exception("Invalid Marketplace settings.");
+            }
+            byte[] b = Resource("market-v" + o.Runway + ".gz");
+            if (Hash(b) != (o.Runway == 1 ? Ref1 : Ref2))
+            {
+                throw new Exception("Built-in airport data failed its integrity check.");
+            }
+            // The catalog key follows the chosen runway, but Apply always writes the result to
+            // LIPZ_Version1.bgl.
+            string key = "Scenery/evtevik/LIPZ_Version" + o.Runway + ".bgl";
+            var specs = Specs();
+            DensityFile file = specs[key];
+            // Guards the catalog against the actual bytes: the size and hash must match b, and
+            // only a single subsection is supported.
+            if (file.Size != b.Length || file.Hash != Hash(b) || file.Subsections.Count != 1)
+            {
+                throw new Exception("Unsupported placement catalog.");
+            }
+            DensitySub collection = file.Subsections[0];
+            var guids = Guids();
+            // The records span [Offset, Offset+Size) within b. The table needs 16 bytes because
+            // the count and size fields at +4 and +12 are overwritten later, and the catalog
+            // record list must agree with the declared count.
+            int records = collection.Offset, end = records + collection.Size;
+            if (records < 0 || end > b.Length || collection.TableOffset < 0
+                || collection.TableOffset + 16 > b.Length || collection.Records.Count != collection.Count)
+            {
+                throw new Exception("Invalid placement catalog bounds.");
+            }
+            // Working on a clone keeps everything outside the record region identical. Clearing
+            // the region first means that any bytes left after the compacted records are zero.
+            byte[] output = (byte[])b.Clone();
+            Array.Clear(output, records, collection.Size);
+            int write = records, count = 0, offset = 0, people = 0, boats = 0, interiors = 0;
+            foreach (var item in collection.Records)
+            {
+                // Catalog entries must be contiguous and in order: each one starts where the
+                // previous one ended, is at least 4 bytes long (enough for its kind and size
+                // header) and stays inside the subsection.
+                if (item.Offset != offset || item.Size < 4 || offset + item.Size > collection.Size)
+                {
+                    throw new Exception("Invalid placement catalog record.");
+                }
+                int start = records + offset;
+                // Each record begins with a 16-bit kind and a 16-bit total size, read
+                // little-endian through BitConverter, and the size must equal the catalog's value.
+                ushort kind = BitConverter.ToUInt16(b, start);
+                int size = BitConverter.ToUInt16(b, start + 2);
+                if (size != item.Size)
+                {
+                    throw new Exception("Unexpected placement record.");
+                }
+                string guid = "";
+                // For kind 11 records of at least 64 bytes, the 16 bytes ending 4 bytes before the
+                // record's end are read as a GUID. With size 64 that is bytes 44 to 59 of the
+                // record. Other records use an empty string for the category lookups.
+                if (kind == 11 && size >= 64)
+                {
+                    byte[] raw = new byte[16];
+                    Buffer.BlockCopy(b, start + size - 20, raw, 0, 16);
+                    guid = new Guid(raw).ToString();
+                }
+                bool person = guids["people"].Contains(guid);
+                bool boat = guids["boat"].Contains(guid);
+                bool interior = guids["interior"].Contains(guid);
+                // People records must be catalogued as "static" with a non-negative rank, because
+                // the rank drives density filtering below.
+                if (person) { people++; if (item.Kind != "static" || item.Rank < 0) throw new Exception("People catalog mismatch."); }
+                if (boat) boats++;
+                if (interior) interiors++;
+                // A person is kept when people are not off and its rank is below round(Static ×
+                // Density / 100); the +50 rounds the integer division. With Static 1000 and
+                // Density 50 the limit is 500, so ranks 0 to 499 stay; Density 0 gives limit 0 and
+                // keeps none. Boats and interior records are kept only when their option is on,
+                // and all other records are always kept.
+                bool enabled = (!person || (o.People != "off" && item.Rank < (file.Static * o.Density + 50) / 100))
+                    && (!boat || o.Boats) && (!interior || o.Interior);
+                if (enabled) { Buffer.BlockCopy(b, start, output, write, size); write += size; count++; }
+                offset += size;
+            }
+            // The walk must consume the subsection exactly and find exactly 1096 people, 1 boat
+            // and 6 interior records, so any other layout of the embedded data is rejected.
+            if (offset != collection.Size || people != 1096 || boats != 1 || interiors != 6)
+            {
+                throw new Exception("Airport feature catalog mismatch.");
+            }
+            // Writes the number of kept records into the table header at +4 and their total byte
+            // length at +12, as 32-bit little-endian values.
+            Buffer.BlockCopy(BitConverter.GetBytes(count), 0, output, collection.TableOffset + 4, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(write - records), 0, output, collection.TableOffset + 12, 4);
+            return output;
+        }
+
+        /// <summary>
+        /// Prefers the disabled copy shipped inside the installed package, and otherwise uses
+        /// OptionalData beside the executable; the returned path may not exist.
+        /// </summary>
+        static string Payload(string root)
+        {
+            string installed = Path.Combine(root, @"Scenery\evtevik\modelib_People_anim.BGL.off");
+            if (File.Exists(installed)) return installed;
+            return Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "OptionalData", "modelib_People_anim.BGL");
+        }
+
+        public static bool HasAnimation(string root)
+        {
+            string path = Payload(root);
+            // Because && binds tighter than ||, this is true either when the payload file has the
+            // expected length and hash, or when the compressed copy is embedded, even if no file
+            // is present.
+            return File.Exists(path) && new FileInfo(path).Length == 179158696 && HashPath(path) == Anim
+                || Assembly.GetExecutingAssembly().GetManifestResourceInfo("market-anim.lzma") != null;
+        }
+
+        /// <summary>
+        /// Only the presence of the state file is checked here; any failure to resolve Community
+        /// counts as no companion.
+        /// </summary>
+        public static bool HasCompanion(string root)
+        {
+            try
+            {
+                return File.Exists(Path.Combine(Community(root), Folder, "evtevik-marketplace-state.json"));
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Removes the companion folder. A missing folder is a silent no-op, and a folder without a
+        /// state file or with any reparse point inside it is refused. allowFixture skips only the
+        /// running-simulator check.
+        /// </summary>
+        public static void Reset(string root, bool allowFixture = false)
+        {
+            if (!allowFixture && Transaction.SimulatorRunning("MSFS2020"))
+            {
+                throw new Exception("Close Microsoft Flight Simulator before resetting.");
+            }
+            if (!IsMarketplace(root))
+            {
+                throw new Exception("This Marketplace version is not supported.");
+            }
+            string community = Community(root);
+            string path = Path.Combine(community, Folder);
+            if (!Directory.Exists(path))
+            {
+                return;
+            }
+            if (!File.Exists(Path.Combine(path, "evtevik-marketplace-state.json")))
+            {
+                throw new Exception("Unknown folder zz-evtevik-lipz-marketplace-control; no changes made.");
+            }
+            // Reparse points (junctions, symlinks) are refused before the recursive delete so that
+            // it cannot reach content outside the folder.
+            if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0
+                || Directory.EnumerateFileSystemEntries(path, "*", SearchOption.AllDirectories).Any(x => (File.GetAttributes(x) & FileAttributes.ReparsePoint) != 0))
+            {
+                throw new Exception("The airport settings contain links; no changes made.");
+            }
+            // A named local mutex serialises Reset and Apply across processes. WaitOne(0) does not
+            // block: a second configurator fails at once, and since it never owned the mutex it
+            // does not release it.
+            using (var m = new Mutex(false, @"Local\EvtevikMarketplaceLIPZ2020"))
+            {
+                if (!m.WaitOne(0))
+                {
+                    throw new Exception("Another configuration is in progress.");
+                }
                 try
                 {
-                    // Zero-filling leaves every header byte except the length field at zero, and
-                    // also writes the terminator.
-                    for (int i = 0; i < length; i++) Marshal.WriteByte(data, i, 0);
-                    // The byte length of the name, not its character count, goes at offset 16 on
-                    // 64-bit or 8 on 32-bit.
-                    Marshal.WriteInt32(data, IntPtr.Size == 8 ? 16 : 8, name.Length);
-                    Marshal.Copy(name, 0, IntPtr.Add(data, offset), name.Length);
-                    // The unmanaged buffer is always freed in the finally block, whether the
-                    // rename succeeds or throws.
-                    if (!SetFileInformationByHandle(h, 3, data, (uint)length)) throw new Win32Exception(Marshal.GetLastWin32Error(), "Could not rename " + from);
+                    // Renaming first removes the folder from Community in one step, so the
+                    // simulator never sees a half-deleted package. The backup name sits beside
+                    // Community, on the same volume, which Directory.Move requires.
+                    string backup = Path.Combine(Directory.GetParent(community).FullName, ".evtevik-backup-" + Guid.NewGuid().ToString("N"));
+                    Directory.Move(path, backup);
+                    Directory.Delete(backup, true);
                 }
-                finally { Marshal.FreeHGlobal(data); }
+                finally
+                {
+                    m.ReleaseMutex();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Puts the animated-people file at target. A verified installed payload is copied as-is.
+        /// Otherwise the embedded LZMA stream is decoded, using its 5 property bytes, skipping its
+        /// 8-byte size header and treating the remaining Length-13 bytes as input. The output
+        /// length is fixed to the expected size, and CreateNew fails if target already exists.
+        /// </summary>
+        static void WriteAnimation(string root, string target)
+        {
+            string installed = Payload(root);
+            if (File.Exists(installed) && new FileInfo(installed).Length == 179158696 && HashPath(installed) == Anim)
+            {
+                File.Copy(installed, target);
+                return;
+            }
+            using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("market-anim.lzma"))
+            {
+                if (stream == null)
+                {
+                    throw new Exception("Built-in animated people data is missing.");
+                }
+                byte[] properties = new byte[5], size = new byte[8];
+                if (stream.Read(properties, 0, 5) != 5 || stream.Read(size, 0, 8) != 8)
+                {
+                    throw new Exception("Invalid animated people data.");
+                }
+                var decoder = new SevenZip.Compression.LZMA.Decoder();
+                decoder.SetDecoderProperties(properties);
+                using (var output = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                {
+                    decoder.Code(stream, output, stream.Length - 13, 179158696, null);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Decodes the embedded texture bundle into memory and checks its length and hash. It then
+        /// unpacks 238 entries into the stage's texture folder, each stored as a uint16 name
+        /// length, a UTF-8 name, an int32 data size and the data. It returns each file's hash keyed
+        /// by its backslash relative path and appends one layout row per file to content.
+        /// </summary>
+        static Dictionary<string, string> WriteTextures(string stage, List<Dictionary<string, object>> content)
+        {
+            using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("market-textures.lzma"))
+            {
+                if (stream == null)
+                {
+                    throw new Exception("Built-in people textures are missing.");
+                }
+                byte[] properties = new byte[5], size = new byte[8];
+                if (stream.Read(properties, 0, 5) != 5 || stream.Read(size, 0, 8) != 8)
+                {
+                    throw new Exception("Invalid texture data.");
+                }
+                using (var memory = new MemoryStream())
+                {
+                    var decoder = new SevenZip.Compression.LZMA.Decoder();
+                    decoder.SetDecoderProperties(properties);
+                    decoder.Code(stream, memory, stream.Length - 13, 51419652, null);
+                    byte[] raw = memory.ToArray();
+                    if (raw.Length != 51419652 || Hash(raw) != "4c3fdfc9e49f05408ba21026f994e1f88581626b95b6ea4d1dc87853619a69f0")
+                    {
+                        throw new Exception("Texture data failed integrity check.");
+                    }
+                    memory.Position = 0;
+                    using (var reader = new BinaryReader(memory, Encoding.UTF8, true))
+                    {
+                        int files = reader.ReadInt32();
+                        if (files != 238)
+                        {
+                            throw new Exception("Invalid texture count.");
+                        }
+                        var textures = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                        string folder = Path.Combine(stage, @"Scenery\evtevik\texture");
+                        Directory.CreateDirectory(folder);
+                        for (var i = 0; i < files; i++)
+                        {
+                            // Name lengths are limited to 1 to 180 bytes, and the name must be a
+                            // bare file name without directory parts or invalid characters, ending
+                            // in .DDS or .DDS.json, so no entry can write outside the texture
+                            // folder.
+                            int name = reader.ReadUInt16();
+                            if (name < 1 || name > 180)
+                            {
+                                throw new Exception("Invalid texture name.");
+                            }
+                            string file = Encoding.UTF8.GetString(reader.ReadBytes(name));
+                            if (!Path.GetFileName(file).Equals(file, StringComparison.Ordinal) || file.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
+                                || (!file.EndsWith(".DDS", StringComparison.OrdinalIgnoreCase) && !file.EndsWith(".DDS.json", StringComparison.OrdinalIgnoreCase)))
+                            {
+                                throw new Exception("Invalid texture name.");
+                            }
+                            int dataSize = reader.ReadInt32();
+                            // Each entry is capped at 10,000,000 bytes. ReadBytes returns fewer
+                            // bytes at the end of the stream, so a short read means the bundle is
+                            // truncated.
+                            if (dataSize < 0 || dataSize > 10000000)
+                            {
+                                throw new Exception("Invalid texture size.");
+                            }
+                            byte[] data = reader.ReadBytes(dataSize);
+                            if (data.Length != dataSize)
+                            {
+                                throw new Exception("Truncated texture data.");
+                            }
+                            string path = Path.Combine(folder, file);
+                            string relative = "Scenery/evtevik/texture/" + file;
+                            // The file is re-read after writing and must hash the same as the
+                            // in-memory data. The state keeps backslash keys for CheckedExisting,
+                            // while layout.json uses forward slashes.
+                            File.WriteAllBytes(path, data);
+                            string itemHash = Hash(data);
+                            if (HashPath(path) != itemHash)
+                            {
+                                throw new Exception("Texture write failed verification.");
+                            }
+                            // Add throws on a duplicate name, compared case-insensitively, so a
+                            // bundle cannot list the same texture twice.
+                            textures.Add(relative.Replace('/', '\\'), itemHash);
+                            content.Add(new Dictionary<string, object> { { "path", relative }, { "size", dataSize }, { "date", File.GetLastWriteTimeUtc(path).ToFileTimeUtc() } });
+                        }
+                        // The bundle must be consumed exactly, with no trailing bytes after the
+                        // 238th entry.
+                        if (memory.Position != memory.Length)
+                        {
+                            throw new Exception("Unexpected texture data.");
+                        }
+                        return textures;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Validates an existing companion before it is replaced, and returns its state path, or ""
+        /// when the folder is absent. The folder may hold no links. Its file set must match what
+        /// the state implies exactly, and the scenery, animation and texture hashes must match the
+        /// stored ones. Anything else throws, so Apply leaves folders it does not recognise
+        /// untouched.
+        /// </summary>
+        static string CheckedExisting(string dest)
+        {
+            if (!Directory.Exists(dest))
+            {
+                return "";
+            }
+            if ((File.GetAttributes(dest) & FileAttributes.ReparsePoint) != 0
+                || Directory.EnumerateFileSystemEntries(dest, "*", SearchOption.AllDirectories).Any(x => (File.GetAttributes(x) & FileAttributes.ReparsePoint) != 0))
+            {
+                throw new Exception("Companion contains links; no changes made.");
+            }
+            string state = Path.Combine(dest, "evtevik-marketplace-state.json");
+            if (!File.Exists(state))
+            {
+                throw new Exception("Unknown companion folder; no changes made.");
+            }
+            MarketplaceState s = Data.Load<MarketplaceState>(state);
+            if (s.Schema != 1 || s.Options == null)
+            {
+                throw new Exception("Unsupported companion state.");
+            }
+            // The order matters: index 3 is the scenery file and index 4 the animation file, which
+            // is added only for animated people; textures are appended after them.
+            List<string> expected = new List<string> { "layout.json", "manifest.json", "evtevik-marketplace-state.json", @"Scenery\evtevik\LIPZ_Version1.bgl" };
+            if (s.Options.People == "animated")
+            {
+                expected.Add(@"Scenery\evtevik\modelib_People_static.BGL");
+            }
+            if (s.Textures != null)
+            {
+                // Textures are valid only with animated people, and then there must be all 238 of
+                // them.
+                if (s.Options.People != "animated" || s.Textures.Count != 238)
+                {
+                    throw new Exception("Invalid companion textures.");
+                }
+                foreach (var texture in s.Textures)
+                {
+                    // Each key must be a plain file name directly under Scenery\evtevik\texture\,
+                    // so a stored path cannot point elsewhere.
+                    if (!texture.Key.StartsWith(@"Scenery\evtevik\texture\", StringComparison.OrdinalIgnoreCase)
+                        || Path.GetFileName(texture.Key) != texture.Key.Substring(@"Scenery\evtevik\texture\".Length))
+                    {
+                        throw new Exception("Invalid texture path.");
+                    }
+                    expected.Add(texture.Key);
+                    if (!File.Exists(Path.Combine(dest, texture.Key)) || HashPath(Path.Combine(dest, texture.Key)) != texture.Value)
+                    {
+                        throw new Exception("Companion texture changed.");
+                    }
+                }
+            }
+            // Relative paths are formed by stripping dest plus one separator. Comparing both the
+            // count and membership requires the folder to hold exactly the expected files.
+            string[] actual = Directory.GetFiles(dest, "*", SearchOption.AllDirectories).Select(x => x.Substring(dest.Length + 1)).ToArray();
+            if (actual.Length != expected.Count || expected.Any(x => !actual.Contains(x, StringComparer.OrdinalIgnoreCase)))
+            {
+                throw new Exception("Companion folder contains unexpected files.");
+            }
+            if (HashPath(Path.Combine(dest, expected[3])) != s.BglHash)
+            {
+                throw new Exception("Companion scenery was modified.");
+            }
+            if (s.Options.People == "animated")
+            {
+                if (s.AnimationHash != Anim || HashPath(Path.Combine(dest, expected[4])) != Anim)
+                {
+                    throw new Exception("Companion animation data changed.");
+                }
+            }
+            return state;
+        }
+
+        /// <summary>
+        /// Returns null when no companion exists; a companion that fails validation throws instead
+        /// of returning a state.
+        /// </summary>
+        public static MarketplaceState Read(string root)
+        {
+            string path = CheckedExisting(Path.Combine(Community(root), Folder));
+            return path == "" ? null : Data.Load<MarketplaceState>(path);
+        }
+
+        /// <summary>
+        /// Writes the companion, or removes it when options is null. After the checks it stages all
+        /// files in a fresh folder beside Community, confirms the simulator is still closed, and
+        /// moves any existing companion to a backup. It then moves the stage into place, restoring
+        /// the backup if that move fails, and deletes the backup only after success.
+        /// </summary>
+        public static void Apply(string root, MarketplaceOptions options, bool allowFixture = false)
+        {
+            if (!allowFixture && Transaction.SimulatorRunning("MSFS2020"))
+            {
+                throw new Exception("Close Microsoft Flight Simulator before applying changes.");
+            }
+            if (!IsMarketplace(root))
+            {
+                throw new Exception("This Marketplace version is not supported.");
+            }
+            string community = Community(root);
+            string path = Path.Combine(community, Folder);
+            if (Directory.Exists(Path.Combine(community, "zz-evtevik-lipz-marketplace-probe")))
+            {
+                throw new Exception("Remove the earlier test companion first.");
+            }
+            // Called for its checks only; an unknown, linked or modified companion stops the apply
+            // before anything is written.
+            CheckedExisting(path);
+            // Turning off the interior requires people to be off, and animated people require the
+            // payload to be available.
+            if (options != null && !options.Interior && options.People != "off")
+            {
+                throw new Exception("People must be off when the terminal interior is partial.");
+            }
+            if (options != null && options.People == "animated" && !HasAnimation(root))
+            {
+                throw new Exception("The matching animated people file is not available in this Marketplace installation.");
+            }
+            using (var m = new Mutex(false, @"Local\EvtevikMarketplaceLIPZ2020"))
+            {
+                if (!m.WaitOne(0))
+                {
+                    throw new Exception("Another configuration is in progress.");
+                }
+                string parent = Directory.GetParent(community).FullName;
+                // The stage and backup folders use new random names in Community's parent, which
+                // is on the same volume, so the moves below are renames.
+                string stage = Path.Combine(parent, ".evtevik-stage-" + Guid.NewGuid().ToString("N"));
+                string backup = Path.Combine(parent, ".evtevik-backup-" + Guid.NewGuid().ToString("N"));
+                bool moved = false;
+                try
+                {
+                    if (options != null)
+                    {
+                        Directory.CreateDirectory(Path.Combine(stage, @"Scenery\evtevik"));
+                        string bgl = Path.Combine(stage, @"Scenery\evtevik\LIPZ_Version1.bgl");
+                        byte[] raw = Build(options);
+                        File.WriteAllBytes(bgl, raw);
+                        // Re-reads the written scenery file and compares its hash with the built
+                        // bytes before anything else depends on it.
+                        if (HashPath(bgl) != Hash(raw))
+                        {
+                            throw new Exception("Prepared file failed verification.");
+                        }
+                        var rows = new List<Dictionary<string, object>> {
+                            new Dictionary<string, object> { {"path", "Scenery/evtevik/LIPZ_Version1.bgl"}, {"size", raw.Length}, {"date", File.GetLastWriteTimeUtc(bgl).ToFileTimeUtc()} }
+                        };
+                        string animation = "";
+                        Dictionary<string, string> textures = null;
+                        if (options.People == "animated")
+                        {
+                            // The animated payload is written under the static-people file name,
+                            // so it takes that file's place, and its hash is checked again after
+                            // writing.
+                            string dest = Path.Combine(stage, @"Scenery\evtevik\modelib_People_static.BGL");
+                            WriteAnimation(root, dest);
+                            animation = HashPath(dest);
+                            if (animation != Anim)
+                            {
+                                throw new Exception("Animated people file changed during copying.");
+                            }
+                            rows.Add(new Dictionary<string, object> { {"path", "Scenery/evtevik/modelib_People_static.BGL"}, {"size", new FileInfo(dest).Length}, {"date", File.GetLastWriteTimeUtc(dest).ToFileTimeUtc()} });
+                            textures = WriteTextures(stage, rows);
+                        }
+                        var state = new MarketplaceState { Options = options, BglHash = Hash(raw), AnimationHash = animation, Textures = textures };
+                        File.WriteAllText(Path.Combine(stage, "evtevik-marketplace-state.json"), Data.Json(state), new UTF8Encoding(false));
+                        File.WriteAllText(Path.Combine(stage, "layout.json"), Data.Json(new Dictionary<string, object> { { "content", rows } }), new UTF8Encoding(false));
+                        // The manifest's total size is the sum of the layout rows, formatted to 20
+                        // digits with leading zeros; for example, 1234 becomes
+                        // "00000000000000001234".
+                        long total = rows.Sum(x => Convert.ToInt64(x["size"]));
+                        Dictionary<string, object> manifest = new Dictionary<string, object> {
+                            {"dependencies", new object[0]}, {"content_type", "SCENERY"},
+                            {"title", "Evtevik LIPZ Marketplace configuration"}, {"creator", "Evtevik"},
+                            {"package_version", "0.3.0"}, {"minimum_game_version", "1.39.12"},
+                            {"total_package_size", total.ToString("D20")}
+                        };
+                        File.WriteAllText(Path.Combine(stage, "manifest.json"), Data.Json(manifest), new UTF8Encoding(false));
+                    }
+                    // The simulator is checked again because preparation can take long enough for
+                    // it to start.
+                    if (!allowFixture && Transaction.SimulatorRunning("MSFS2020"))
+                    {
+                        throw new Exception("Simulator started during preparation; no changes made.");
+                    }
+                    if (Directory.Exists(path))
+                    {
+                        Directory.Move(path, backup);
+                        moved = true;
+                    }
+                    try
+                    {
+                        if (options != null)
+                        {
+                            Directory.Move(stage, path);
+                        }
+                    }
+                    catch
+                    {
+                        // Only if the old companion was moved away and nothing took its place is
+                        // the backup moved back, so a failed swap leaves the previous companion
+                        // active.
+                        if (moved && !Directory.Exists(path))
+                        {
+                            Directory.Move(backup, path);
+                            moved = false;
+                        }
+                        throw;
+                    }
+                    if (moved)
+                    {
+                        Directory.Delete(backup, true);
+                        moved = false;
+                    }
+                }
+                finally
+                {
+                    // The stage is always removed: after a successful swap it no longer exists,
+                    // and on any failure its partial contents are discarded before the mutex is
+                    // released.
+                    if (Directory.Exists(stage))
+                    {
+                        Directory.Delete(stage, true);
+                    }
+                    m.ReleaseMutex();
+                }
             }
         }
     }
