@@ -134,8 +134,7 @@ public static class Instancing {
       stream.Position=0; using(var memory=new MemoryStream()) { stream.CopyTo(memory); return Density.Hash2020(relative,memory.ToArray()); }
     }
     var spec=Catalog[relative];
-    var normalized=Normalized(relative,ReadBytes(stream,spec),spec);
-    return normalized;
+    return Normalized(relative,ReadBytes(stream,spec),spec);
   }
   public static string Hash(string relative,string actual) {
     // With an MSFS2020 runtime catalog, catalog files hash their canonical bytes without masking;

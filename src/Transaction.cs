@@ -62,7 +62,7 @@ public sealed class Transaction:IDisposable{
  /// Any status other than "complete" or "rolledBack", such as "pending", means a run stopped
  /// midway.
  /// </summary>
- public static bool Pending(string root){string q=JournalPath(root);if(!File.Exists(q))return false;var j=Data.LoadJournal(q);return j.Status!="complete" && j.Status!="rolledBack";}
+ public static bool Pending(string root){string path=JournalPath(root);if(!File.Exists(path))return false;var j=Data.LoadJournal(path);return j.Status!="complete" && j.Status!="rolledBack";}
  public void Dispose(){
   if(lockFile!=null){lockFile.Dispose();lockFile=null;}
   if(pins!=null){pins.Dispose();pins=null;} if(journalPins!=null){journalPins.Dispose();journalPins=null;}
@@ -71,7 +71,7 @@ public sealed class Transaction:IDisposable{
  }
  public void Apply(Dictionary<string,string> selection){
   if(!p.RenameOnly && !p.SimulatorVerified) throw new Exception("This definition is an unverified authoring sample. Complete simulator integration tests in the editor before enabling package changes.");
-  var co=ConfigSession.PeopleRuleErrors(selection); if(co.Count>0)throw new Exception(co[0]);
+  var errors=ConfigSession.PeopleRuleErrors(selection); if(errors.Count>0)throw new Exception(errors[0]);
   if(SimulatorRunning(SimulatorOf(root))) throw new Exception("Close Microsoft Flight Simulator before applying changes.");
   if(Pending(root)) throw new Exception("An interrupted operation needs recovery first.");
   Scan s=Package.Read(p,root,true); var target=Rules.Resolve(p,selection);
@@ -106,7 +106,7 @@ public sealed class Transaction:IDisposable{
   // The expected entry count is the file count plus 2 instancing keys and 14 density keys when
   // those are enabled. For example, 10 files with both enabled gives 26 entries in Before and in
   // After.
-  if(j.Before==null || j.After==null || j.Before.Count!=p.Files.Count+(Instancing.Enabled(p)?2:0)+(Density.Enabled(p)?14:0) || j.After.Count!=p.Files.Count+(Instancing.Enabled(p)?2:0)+(Density.Enabled(p)?14:0) || p.Files.Any(f=>!j.Before.ContainsKey(f.Id)||!j.After.ContainsKey(f.Id))) throw new Exception("Invalid recovery file state.");
+  if(j.Before==null || j.After==null || j.Before.Count!=p.Files.Count+(Instancing.Enabled(p)?Instancing.StateBits:0)+(Density.Enabled(p)?Density.StateBits:0) || j.After.Count!=p.Files.Count+(Instancing.Enabled(p)?Instancing.StateBits:0)+(Density.Enabled(p)?Density.StateBits:0) || p.Files.Any(f=>!j.Before.ContainsKey(f.Id)||!j.After.ContainsKey(f.Id))) throw new Exception("Invalid recovery file state.");
   if(Instancing.Enabled(p) && (!j.Before.ContainsKey("@instancing")||!j.After.ContainsKey("@instancing")||!j.Before.ContainsKey("@instancingDefault")||!j.After.ContainsKey("@instancingDefault")||(j.Before["@instancing"]&&Instancing.Defaults(j.Before))||(j.After["@instancing"]&&Instancing.Defaults(j.After)))) throw new Exception("Instancing recovery state is invalid.");
   var target=reverse?j.Before:j.After; string untrustedTarget=reverse?j.BeforeLayout:j.AfterLayout;
   // The after-layout is recomputed from the journal's before state. A journal whose stored
@@ -131,10 +131,10 @@ public sealed class Transaction:IDisposable{
   // whose target is enabled.
   foreach(bool enablePass in new[]{false,true})foreach(var f in p.Files.Where(f=>target[f.Id]==enablePass)){
    string on=Data.Safe(root,f.Path),off=Data.Safe(root,f.Path+".off");
-   bool cuOn=File.Exists(on); bool want=target[f.Id];
+   bool currentlyOn=File.Exists(on); bool want=target[f.Id];
    // Files already in the wanted state are skipped, which lets a reverse run resume after a
    // partial forward run. Fault gets a running step count only on forward runs.
-   if(cuOn!=want){Native.Rename(cuOn?on:off,cuOn?off:on,f.Hash,(Instancing.Enabled(p)||Density.Enabled(p))&&Instancing.Mutable(f.Path)?f.Path:null);if(!reverse && Fault!=null)Fault(++step);}
+   if(currentlyOn!=want){Native.Rename(currentlyOn?on:off,currentlyOn?off:on,f.Hash,(Instancing.Enabled(p)||Density.Enabled(p))&&Instancing.Mutable(f.Path)?f.Path:null);if(!reverse && Fault!=null)Fault(++step);}
   }
   if(Density.Enabled(p)){
    // Density state is written with the instancing flag folded in, so WriteState for instancing

@@ -33,7 +33,7 @@ namespace Evtevik {
         public static Discovery Find(IEnumerable<Product> profiles, string selected, string simulator) {
             // The profiles are materialized once because they are filtered again for every
             // candidate folder.
-            Discovery d=new Discovery(); List<Product> q=profiles.ToList(); string root=Native.CanonicalRoot(selected);
+            Discovery d=new Discovery(); List<Product> definitions=profiles.ToList(); string root=Native.CanonicalRoot(selected);
             List<string> candidates=new List<string>{root};
             // A folder that is itself a package is scanned alone; otherwise its immediate
             // subfolders become candidates.
@@ -64,7 +64,7 @@ namespace Evtevik {
                 try{Dictionary<string,object> m=Manifest(folder); if(m==null)continue;
                     // Empty ICAO codes are excluded because IndexOf with an empty string returns 0
                     // and would match every title. The content type comparison is case-sensitive.
-                    var matchedAll=q.Where(p=>Value(m,"creator").Equals("Evtevik",StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(p.Icao) && Value(m,"title").IndexOf(p.Icao,StringComparison.OrdinalIgnoreCase)>=0 && Value(m,"content_type")=="SCENERY").ToList(); if(matchedAll.Count==0)continue;
+                    var matchedAll=definitions.Where(p=>Value(m,"creator").Equals("Evtevik",StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(p.Icao) && Value(m,"title").IndexOf(p.Icao,StringComparison.OrdinalIgnoreCase)>=0 && Value(m,"content_type")=="SCENERY").ToList(); if(matchedAll.Count==0)continue;
                     // From here on failures are reported. The label reads like "ABCD 1.2.0 in
                     // “folder”", or without the version when the manifest has none.
                     packageLike=true; string version=Value(m,"package_version"); label=matchedAll[0].Icao+(string.IsNullOrEmpty(version)?"":" "+version)+" in “"+Path.GetFileName(folder)+"”";
