@@ -4,7 +4,7 @@
  * hashes. Prepare is the entry point: it sorts model GUIDs into static, animated and car sets,
  * then tries stored snapshots. Only if none matches the files on disk does it read the live BGLs,
  * restoring thinned legacy files from embedded density data where it can. Sections, Placements and
- * Models parse the binary layout, with every offset checked through Range and I. Contexts live in
+ * Models parse the binary layout, with every offset checked through Range and Int. Contexts live in
  * a per-root dictionary guarded by Gate and are exposed through a thread-static Current, so
  * Activate or Prepare must run on a thread before PreferredPercent, RememberPercent or
  * PreserveReference are used on it.
@@ -207,7 +207,7 @@ namespace Evtevik
         /// Reads a 32-bit unsigned value and rejects anything above int.MaxValue, so offsets and
         /// counts taken from the file are never negative; 0x80000000 throws.
         /// </summary>
-        private static int I(byte[] b, int at)
+        private static int Int(byte[] b, int at)
         {
             Range(at, 4, b.Length);
             uint value = BitConverter.ToUInt32(b, at);
@@ -223,13 +223,13 @@ namespace Evtevik
         public static List<BglSub> Sections(byte[] b)
         {
             if (b.Length < 56 || BitConverter.ToUInt32(b, 0) != 0x19920201) throw new Exception("This file is not a supported compiled BGL.");
-            int table = I(b, 4), count = I(b, 20);
+            int table = Int(b, 4), count = Int(b, 20);
             if (table < 56 || count < 1 || count > 4096) throw new Exception("Invalid BGL section table.");
             Range(table, count * 20L, b.Length);
             List<BglSub> result = new List<BglSub>();
             for (int i = 0; i < count; i++)
             {
-                int o = table + i * 20, kind = I(b, o), subsections = I(b, o + 8), data = I(b, o + 12), total = I(b, o + 16);
+                int o = table + i * 20, kind = Int(b, o), subsections = Int(b, o + 8), data = Int(b, o + 12), total = Int(b, o + 16);
                 if (subsections < 1 || subsections > 100000 || total % subsections != 0) throw new Exception("Invalid BGL subsection table.");
                 Range(data, total, b.Length);
                 int recordSize;
@@ -245,7 +245,7 @@ namespace Evtevik
                     // offset at +8 and size at +12, which is the layout RecoverLegacy writes
                     // through.
                     int e = data + j * recordSize, r = recordSize == 16 ? e + 4 : e + 8;
-                    var sub = new BglSub { Type = kind, Table = e + (recordSize == 20 ? 4 : 0), Count = I(b, r), Offset = I(b, r + 4), Size = I(b, r + 8) };
+                    var sub = new BglSub { Type = kind, Table = e + (recordSize == 20 ? 4 : 0), Count = Int(b, r), Offset = Int(b, r + 4), Size = Int(b, r + 8) };
                     Range(sub.Offset, sub.Size, b.Length);
                     result.Add(sub);
                 }
@@ -327,12 +327,12 @@ namespace Evtevik
                         for (int k = 0; k < materialCount; k++)
                         {
                             stream.Position = at + k * 24;
-                            string guid = new Guid(r.ReadBytes(16)).ToString(); long relative = r.ReadUInt32(), length2 = r.ReadUInt32(), record = at + relative;
-                            long end = record + length2; Range(record, length2, at + length);
+                            string guid = new Guid(r.ReadBytes(16)).ToString(); long relative = r.ReadUInt32(), recordLength = r.ReadUInt32(), record = at + relative;
+                            long end = record + recordLength; Range(record, recordLength, at + length);
                             stream.Position = record; byte[] header = r.ReadBytes(12);
                             // The RIFF size field excludes the 8-byte header, so a record length
                             // of 1008 needs a field value of 1000.
-                            if (header.Length != 12 || Encoding.ASCII.GetString(header, 0, 4) != "RIFF" || BitConverter.ToUInt32(header, 4) + 8L != length2) throw new Exception("Invalid model record.");
+                            if (header.Length != 12 || Encoding.ASCII.GetString(header, 0, 4) != "RIFF" || BitConverter.ToUInt32(header, 4) + 8L != recordLength) throw new Exception("Invalid model record.");
                             string name = "";
                             for (long position = record + 12; position + 8 <= end;)
                             {
@@ -402,7 +402,7 @@ namespace Evtevik
             if (!Legacy(simulator).TryGetValue(rel, out f) || f.Size != b.Length) return null;
             try
             {
-                int records = f.Subsections.Sum(s => I(b, s.TableOffset + 4));
+                int records = f.Subsections.Sum(s => Int(b, s.TableOffset + 4));
                 // Example: subsection counts totalling 100, with Static 40 and Animated 20, give
                 // at p=50 a total of 100-40-20+(2050/100)+(1050/100) = 60. The first p from 0 to
                 // 100 that fits is used; if none fits, First throws and null is returned.
@@ -423,7 +423,7 @@ namespace Evtevik
                         if (RecordKey(b, p, r.Size, mutable) != RecordKey(old, r.Offset, r.Size, mutable)) return null;
                         p += r.Size; count++;
                     }
-                    if (I(b, d.TableOffset + 4) != count || I(b, d.TableOffset + 8) != d.Offset || I(b, d.TableOffset + 12) != p - d.Offset) return null;
+                    if (Int(b, d.TableOffset + 4) != count || Int(b, d.TableOffset + 8) != d.Offset || Int(b, d.TableOffset + 12) != p - d.Offset) return null;
                     // The space after the kept records must be all zeros.
                     for (int i = p; i < d.Offset + d.Size; i++) if (b[i] != 0) return null;
                     Buffer.BlockCopy(old, 0, output, d.Offset, d.Size);
