@@ -221,7 +221,7 @@ namespace Evtevik
             });
         }
 
-        /// <summary>The shared oval drawing: a centred label with a clear focus halo (M3).</summary>
+        /// <summary>The shared oval drawing: a centred label with a clear focus halo.</summary>
         static ControlTemplate PillTemplate()
         {
             // The name "Pill" lets the focus trigger below target this border directly. The
@@ -274,8 +274,7 @@ namespace Evtevik
                 FocusVisualStyle = null,
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            // The cast to Brush makes both branches of the conditional the same type.
-            Brush bg = kind == "primary" ? Pal.Primary : (Brush)Brushes.Transparent;
+            Brush bg = kind == "primary" ? Pal.Primary : Brushes.Transparent;
             Brush hover = kind == "primary" ? Pal.PrimaryHover : Pal.Surface2;
             b.Background = bg;
             b.BorderBrush = kind == "ghost" ? Pal.Line2 : bg;
@@ -292,7 +291,7 @@ namespace Evtevik
             return b;
         }
 
-        /// <summary>The rounded square checkbox with a soft focus halo (M4).</summary>
+        /// <summary>The rounded square checkbox with a soft focus halo.</summary>
         static ControlTemplate CheckTemplate()
         {
             // The 18 by 18 box is named "Box" and the mark is named "Mark", so the triggers can
@@ -410,7 +409,7 @@ namespace Evtevik
         }
 
         /// <summary>
-        /// The shell's themed switch (M2): a soft pill holding a sun and a
+        /// The shell's themed switch: a soft pill holding a sun and a
         /// moon, with the toggle disc gliding between them. One click anywhere
         /// on it switches the theme.
         /// </summary>
@@ -420,7 +419,6 @@ namespace Evtevik
             // 20-pixel disc starts 2 pixels in, so it spans 2 to 22. Moving it by 22 places it at
             // 24 to 44, which leaves the same 2-pixel gap on the right.
             const double run = 22;
-            var tr = new TranslateTransform(dark ? run : 0, 0);
             var disc = new Ellipse
             {
                 Width = 20,
@@ -429,7 +427,7 @@ namespace Evtevik
                 HorizontalAlignment = HorizontalAlignment.Left,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(2, 0, 0, 0),
-                RenderTransform = tr,
+                RenderTransform = new TranslateTransform(dark ? run : 0, 0),
             };
             // The icon under the disc takes the OnPrimary colour so it stands out on the Primary
             // fill; the other icon stays Ink2.
@@ -492,7 +490,7 @@ namespace Evtevik
             return b;
         }
 
-        /// <summary>A secondary-hierarchy icon and label pair (M3).</summary>
+        /// <summary>A secondary-hierarchy icon and label pair.</summary>
         public static StackPanel IconLabel(string glyph, string text, Brush brush, double size = 13)
         {
             // The icon is drawn one point smaller than the label so the glyph and the text look
@@ -538,7 +536,7 @@ namespace Evtevik
             return template;
         }
 
-        /// <summary>The seamless pill control: one surface holding every option, the choice set apart by its halo (M10).</summary>
+        /// <summary>The seamless pill control: one surface holding every option, the choice set apart by its halo.</summary>
         public static Border Segmented(string group, IList<OptionChoice> choices, string selected, bool enabled, Action<string> choose)
         {
             // Math.Max keeps at least one column, so an empty list still gives a valid single-row

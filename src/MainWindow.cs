@@ -1350,26 +1350,26 @@ public sealed class MainWindow
         nameRow.Margin = new Thickness(0, 0, 12, 0);
         DockPanel.SetDock(nameRow, Dock.Left);
         head.Children.Add(nameRow);
-        OptionChoice sc = o.Choices.FirstOrDefault(c => c.Id == sel);
+        OptionChoice chosen = o.Choices.FirstOrDefault(c => c.Id == sel);
         string desctext = o.Description;
         Brush descbrush = Pal.Ink2;
-        string desticon = null;
+        string descicon = null;
         // Only one description is shown, in this order: the reason the option is unavailable, the
         // partial-interior lock, a warning attached to the selected choice, and finally an
         // "Applied now" hint. The hint is used only when the option has no description of its own
         // and the choice differs from what is applied.
         if (!o.Available) desctext = o.UnavailableReason;
-        else if (lockedByPartial) { desctext = "Off while the terminal interior is partial."; desticon = "\uE946"; }
-        else if (sc != null && !string.IsNullOrWhiteSpace(sc.Warning)) { desctext = sc.Warning; descbrush = Pal.Changed; desticon = "\uE7BA"; }
+        else if (lockedByPartial) { desctext = "Off while the terminal interior is partial."; descicon = "\uE946"; }
+        else if (chosen != null && !string.IsNullOrWhiteSpace(chosen.Warning)) { desctext = chosen.Warning; descbrush = Pal.Changed; descicon = "\uE7BA"; }
         else if (string.IsNullOrWhiteSpace(desctext) && session.Saved != null && session.Saved.TryGetValue(o.Id, out string appliedNow) && appliedNow != sel)
             desctext = "Applied now: " + ConfigSession.ChoiceName(o, appliedNow);
         TextBlock desc = Look.Text(desctext, 12.5, descbrush, false);
         // The description is a single line that may be cut short, so the full text is also given
         // as a tooltip.
         desc.ToolTip = desctext;
-        if (desticon != null)
+        if (descicon != null)
         {
-            TextBlock badge = Look.Icon(desticon, 12, descbrush);
+            TextBlock badge = Look.Icon(descicon, 12, descbrush);
             badge.Margin = new Thickness(0, 0, 6, 0);
             head.Children.Add(Look.Row(badge, desc));
         }
@@ -2043,20 +2043,20 @@ public sealed class MainWindow
             header.Margin = new Thickness(0, 0, 0, 12);
             DockPanel.SetDock(header, Dock.Top);
             licences.Children.Add(header);
-            Button back2 = Look.Button("Back", () => showInfo(), "primary");
-            back2.MinWidth = 100;
-            back2.HorizontalAlignment = HorizontalAlignment.Right;
+            Button backButton = Look.Button("Back", () => showInfo(), "primary");
+            backButton.MinWidth = 100;
+            backButton.HorizontalAlignment = HorizontalAlignment.Right;
             // In its own band at the very bottom, under the scroller rather than
             // flush against it at the bottom right.
-            back2.Margin = new Thickness(0, 16, 0, 0);
-            DockPanel.SetDock(back2, Dock.Bottom);
-            licences.Children.Add(back2);
+            backButton.Margin = new Thickness(0, 16, 0, 0);
+            DockPanel.SetDock(backButton, Dock.Bottom);
+            licences.Children.Add(backButton);
             TextBlock notices = Look.Wrap(UI.LicenseText(), 12, Pal.Ink2);
             licences.Children.Add(new ScrollViewer { Content = notices, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Focusable = false });
             card.Child = licences;
             // Focus moves to the visible Back or Close button each time the view changes, so Enter
             // and the keyboard act inside the overlay.
-            back2.Focus();
+            backButton.Focus();
         };
 
         showInfo = () =>
@@ -2263,9 +2263,9 @@ public sealed class MainWindow
             panel.Children.Add(results);
         }
 
-        var v20 = (FrameworkElement)SimCard("MSFS2020");
-        v20.Margin = new Thickness(0, 0, 0, 12);
-        panel.Children.Add(v20);
+        var card2020 = (FrameworkElement)SimCard("MSFS2020");
+        card2020.Margin = new Thickness(0, 0, 0, 12);
+        panel.Children.Add(card2020);
         panel.Children.Add(SimCard("MSFS2024"));
 
         ScrollViewer scroll = new ScrollViewer
@@ -2405,10 +2405,10 @@ public sealed class MainWindow
     private UIElement SimCard(string sim)
     {
         // Drops the first four characters, so "MSFS2020" becomes "2020" for the badge.
-        string v = sim.Substring(4);   // "2020" / "2024"
+        string year = sim.Substring(4);   // "2020" / "2024"
         StackPanel card = new StackPanel();
         DockPanel titleRow = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
-        Border badge = Look.Version(v, false, true);
+        Border badge = Look.Version(year, false, true);
         badge.VerticalAlignment = VerticalAlignment.Center;
         // Only the 2020 Official folder can hold a Marketplace installation the
         // configurator manages. Community folders work for both simulators.

@@ -18,7 +18,7 @@ namespace Evtevik
   public static class Pal
   {
     /// <summary>
-    /// Set only by Apply; read by T and TitleBar.
+    /// Set only by Apply; read by Themed and TitleBar.
     /// </summary>
     public static bool Dark;
     public static bool HighContrast;
@@ -50,7 +50,7 @@ namespace Evtevik
       Apply(false);
     }
 
-    private static SolidColorBrush B(string hex)
+    private static SolidColorBrush Solid(string hex)
     {
       // Freezing makes the brush immutable so one instance can be shared freely; an unparsable
       // string throws here.
@@ -61,7 +61,7 @@ namespace Evtevik
     /// <summary>
     /// Picks by the current Dark value, which Apply sets before calling it.
     /// </summary>
-    private static Brush T(string light, string dark) { return B(Dark ? dark : light); }
+    private static Brush Themed(string light, string dark) { return Solid(Dark ? dark : light); }
 
     /// <summary>
     /// True only when AppsUseLightTheme is an int equal to 0; a missing key or value, a non-int
@@ -82,13 +82,13 @@ namespace Evtevik
       // High contrast is sampled again on each Apply.
       Dark = dark; HighContrast = SystemParameters.HighContrast;
       // Brand brushes are identical in both modes.
-      BrandNavy = B("#2d497a"); BrandBlue = B("#5672ab"); BrandSky = B("#a8bede"); OnBrand = B("#ffffff"); OnScrimMuted = B("#c9d5e6"); Scrim = B("#C70A1220");
-      Surface0 = T("#ffffff", "#152035"); Surface1 = T("#f2f4f8", "#0e1624"); Surface2 = T("#ebf1f9", "#1d2c47"); Selected = T("#e1eaf7", "#22375c");
-      Line1 = T("#dae2ed", "#24334d"); Line2 = T("#becadc", "#3a4d6e"); Ink1 = T("#19283e", "#e8eef7"); Ink2 = T("#556880", "#9aabc4");
-      Primary = T("#2d497a", "#4f6ca8"); PrimaryHover = T("#233b63", "#6582bd"); OnPrimary = T("#ffffff", "#ffffff"); Focus = T("#5672ab", "#a8bede");
-      Changed = T("#9a5a1e", "#e8a964"); ChangedFill = T("#fbf1e6", "#3a2a17");
-      Success = T("#2e7d4f", "#6cc398"); Danger = T("#b42318", "#f97066"); DangerFill = T("#fdecea", "#3a1a1c");
-      Sim2020 = T("#0e6e66", "#6fd6c9"); Sim2020Fill = T("#dff3f0", "#12322f"); Sim2024 = T("#5b35b0", "#b9a3f5"); Sim2024Fill = T("#ece6fa", "#2a2147");
+      BrandNavy = Solid("#2d497a"); BrandBlue = Solid("#5672ab"); BrandSky = Solid("#a8bede"); OnBrand = Solid("#ffffff"); OnScrimMuted = Solid("#c9d5e6"); Scrim = Solid("#C70A1220");
+      Surface0 = Themed("#ffffff", "#152035"); Surface1 = Themed("#f2f4f8", "#0e1624"); Surface2 = Themed("#ebf1f9", "#1d2c47"); Selected = Themed("#e1eaf7", "#22375c");
+      Line1 = Themed("#dae2ed", "#24334d"); Line2 = Themed("#becadc", "#3a4d6e"); Ink1 = Themed("#19283e", "#e8eef7"); Ink2 = Themed("#556880", "#9aabc4");
+      Primary = Themed("#2d497a", "#4f6ca8"); PrimaryHover = Themed("#233b63", "#6582bd"); OnPrimary = Themed("#ffffff", "#ffffff"); Focus = Themed("#5672ab", "#a8bede");
+      Changed = Themed("#9a5a1e", "#e8a964"); ChangedFill = Themed("#fbf1e6", "#3a2a17");
+      Success = Themed("#2e7d4f", "#6cc398"); Danger = Themed("#b42318", "#f97066"); DangerFill = Themed("#fdecea", "#3a1a1c");
+      Sim2020 = Themed("#0e6e66", "#6fd6c9"); Sim2020Fill = Themed("#dff3f0", "#12322f"); Sim2024 = Themed("#5b35b0", "#b9a3f5"); Sim2024Fill = Themed("#ece6fa", "#2a2147");
       // Brand, status and simulator brushes keep their palette colours even in high contrast.
       if (HighContrast) { Surface0 = SystemColors.WindowBrush; Surface1 = SystemColors.WindowBrush; Surface2 = SystemColors.ControlBrush; Selected = SystemColors.HighlightBrush; Line1 = SystemColors.WindowTextBrush; Line2 = SystemColors.WindowTextBrush; Ink1 = SystemColors.WindowTextBrush; Ink2 = SystemColors.WindowTextBrush; Primary = SystemColors.HighlightBrush; PrimaryHover = SystemColors.HighlightBrush; OnPrimary = SystemColors.HighlightTextBrush; Focus = SystemColors.HighlightBrush; }
     }
