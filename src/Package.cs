@@ -36,7 +36,7 @@ namespace Evtevik
                     if (File.Exists(active) == File.Exists(off))
                         throw new Exception("Expected one active or inactive file: " + f.Path);
                     var path = File.Exists(active) ? active : off;
-                    hashes.Add(Instancing.Enabled(p) || Density.Enabled(p) ? Instancing.Hash(f.Path, path) : Data.Hash(path));
+                    hashes.Add(FileHash(p, f.Path, path));
                     sizes.Add(new FileInfo(path).Length);
                 }
                 for (int i = 0; i < p.Files.Count; i++)
@@ -69,7 +69,7 @@ namespace Evtevik
                 if (File.Exists(active) == File.Exists(off))
                     throw new Exception("Expected exactly one active/inactive file: " + f.Path);
                 var path = File.Exists(active) ? active : off;
-                fileHashes.Add(Instancing.Enabled(p) || Density.Enabled(p) ? Instancing.Hash(f.Path, path) : Data.Hash(path));
+                fileHashes.Add(FileHash(p, f.Path, path));
                 fileSizes.Add(new FileInfo(path).Length);
             }
             p.ManifestHash = manifestHash;
@@ -83,6 +83,15 @@ namespace Evtevik
                 p.Files[i].Hash = fileHashes[i];
                 p.Files[i].Size = fileSizes[i];
             }
+        }
+
+        /// <summary>
+        /// The hash that Capture records and Read compares: Instancing.Hash when instancing or
+        /// density groups are present, and a plain file hash otherwise.
+        /// </summary>
+        public static string FileHash(Product p, string relative, string path)
+        {
+            return Instancing.Enabled(p) || Density.Enabled(p) ? Instancing.Hash(relative, path) : Data.Hash(path);
         }
 
         /// <summary>
@@ -138,9 +147,8 @@ namespace Evtevik
                 var disabledExists = File.Exists(disabled);
                 if (enabled == disabledExists) throw new Exception((enabled ? "Both names exist: " : "Missing file: ") + f.Path);
                 var path = enabled ? active : disabled;
-                // Size is checked first. The hash uses Instancing.Hash when instancing or density
-                // groups are present, and a plain file hash otherwise.
-                if (new FileInfo(path).Length != f.Size || (Instancing.Enabled(p) || Density.Enabled(p) ? Instancing.Hash(f.Path, path) : Data.Hash(path)) != f.Hash)
+                // Size is checked first, then the hash that Capture recorded.
+                if (new FileInfo(path).Length != f.Size || FileHash(p, f.Path, path) != f.Hash)
                     throw new Exception("File does not match the reference build: " + f.Path);
                 if (f.Required && !enabled) throw new Exception("Required file is disabled: " + f.Path);
                 // RenameOnly products accept a layout entry under either name and allow none.

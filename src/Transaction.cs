@@ -120,7 +120,7 @@ public sealed class Transaction:IDisposable{
   foreach(var f in p.Files){
    string a=Data.Safe(root,f.Path), b=Data.Safe(root,f.Path+".off");
    if(File.Exists(a)==File.Exists(b))throw new Exception("Ambiguous/missing file during recovery: "+f.Path);
-   string src=File.Exists(a)?a:b; string actual=(Instancing.Enabled(p)||Density.Enabled(p))?Instancing.Hash(f.Path,src):Data.Hash(src);
+   string src=File.Exists(a)?a:b; string actual=Package.FileHash(p,f.Path,src);
    if(actual!=f.Hash)throw new Exception("Unexpected file content: "+f.Path);
    // Opening with FileShare.None throws if another process holds the file open, so a locked file
    // aborts the run before any rename.

@@ -169,12 +169,12 @@ namespace Evtevik.Tests
             // a product that is not rename-only lists disabled files under their ".off" names.
             foreach (var renameOnly in new[] { true, false })
             {
-                var q = Sample.Bound(root, "MSFS2024");
-                q.RenameOnly = renameOnly; q.Simulator = "MSFS2024";
+                var captured = Sample.Bound(root, "MSFS2024");
+                captured.RenameOnly = renameOnly; captured.Simulator = "MSFS2024";
                 if (!renameOnly) File.WriteAllText(Path.Combine(root, "layout.json"), Data.Json(new Dictionary<string, object> { { "content",
                     Directory.GetFiles(root, "*.bgl*", SearchOption.AllDirectories).Select(f => new Dictionary<string, object> { { "path", f.Substring(root.Length + 1).Replace('\\', '/') }, { "size", new FileInfo(f).Length } }).ToList() } }));
-                Package.Capture(q, root);
-                Assert.Equal(scan.State, Package.Read(q, root, true).State);
+                Package.Capture(captured, root);
+                Assert.Equal(scan.State, Package.Read(captured, root, true).State);
             }
             File.WriteAllText(Path.Combine(root, "layout.json"), scan.Layout);
             var chosen = new Dictionary<string, string>(scan.SuggestedSelection) { ["runway"] = "taxiway" };
